@@ -1,0 +1,43 @@
+/*
+ * Sends an already-built ESC/POS payload to a printer on a COM port. The port is opened for each
+ * Write call and closed again by the using declaration.
+ */
+using System.IO.Ports;
+using JalnoBex.Application;
+
+namespace JalnoBex.Infrastructure.UI.Printing;
+
+/// <summary>
+/// Impresora térmica ESC/POS conectada por puerto serie (COM por USB o
+/// Bluetooth); el operador elige el puerto y la velocidad.
+/// </summary>
+internal sealed class SerialThermalPrinter : IThermalPrinter
+{
+    private readonly string _portName;
+    private readonly int _baudRate;
+
+    public SerialThermalPrinter(string portName, int baudRate)
+    {
+        if (string.IsNullOrWhiteSpace(portName))
+        {
+            throw new ArgumentException("Selecciona un puerto COM para la impresora.", nameof(portName));
+        }
+
+        _portName = portName.Trim();
+        // A zero or negative baud rate falls back to 9600.
+        _baudRate = baudRate > 0 ? baudRate : 9600;
+    }
+
+    public void Write(byte[] payload)
+    {
+        // If the payload is not sent within 4 seconds, Write throws. The port is still disposed
+        // when the method exits.
+        using var port = new SerialPort(_portName, _baudRate, Parity.None, 8, StopBits.One)
+        {
+            WriteTimeout = 4_000,
+            Handshake = Handshake.None,
+        };
+        port.Open();
+        port.Write(payload, 0, payload.Length);
+    }
+}

@@ -1,0 +1,46 @@
+using JalnoBex.Domain;
+
+namespace JalnoBex.Application
+{
+    public class AddProductUseCase
+    {
+        private readonly IProductRepository _productRepository;
+        private readonly ISubscriptionService _subscriptionService;
+
+        public AddProductUseCase(IProductRepository productRepository, ISubscriptionService subscriptionService)
+        {
+            _productRepository = productRepository;
+            _subscriptionService = subscriptionService;
+        }
+
+        public void Execute(Product newProduct)
+        {
+            var existing = _productRepository.GetByBarcode(newProduct.Barcode);
+            if (existing != null)
+            {
+                throw new InvalidOperationException($"El código de barras '{newProduct.Barcode}' ya está registrado con el producto: {existing.Name}.");
+            }
+
+            if (_subscriptionService.GetCurrentTier() == SubscriptionTier.Free)
+            {
+                var currentCount = _productRepository.GetTotalCount();
+                if (currentCount >= 100)
+                {
+                    throw new InvalidOperationException(
+                        "Has alcanzado el límite de 100 productos de la prueba gratuita.\n\n" +
+                        "La prueba gratis dura 14 días y permite hasta 100 productos. Para seguir usando Ixvolia sin límite de productos y con respaldo en la nube, activa una licencia mensual, anual o vitalicia.");
+                }
+            }
+
+            var initialMovement = StockMovementFactory.Create(
+                newProduct,
+                StockMovementKind.ProductCreated,
+                quantityDelta: 0m,
+                previousStock: newProduct.Stock,
+                newStock: newProduct.Stock,
+                notes: "Alta de producto");
+
+            _productRepository.SaveWithStockMovement(newProduct, initialMovement);
+        }
+    }
+}

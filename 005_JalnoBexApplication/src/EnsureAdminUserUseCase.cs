@@ -1,0 +1,40 @@
+using JalnoBex.Domain;
+
+namespace JalnoBex.Application;
+
+public class EnsureAdminUserUseCase
+{
+    private readonly IUserRepository _users;
+
+    public EnsureAdminUserUseCase(IUserRepository users) => _users = users;
+
+    public void Execute()
+    {
+        const string defaultPassword = "Admin123!";
+        var (hash, salt) = PasswordHasher.Hash(defaultPassword);
+        var existing = _users.GetByUsername("admin") ?? _users.GetById(User.AdminId);
+        if (existing == null)
+        {
+            _users.Save(new User(
+                User.AdminId, "FS000001", "admin", hash, salt,
+                "Administrador", "Sistema", new DateOnly(1990, 1, 1), "Administrador",
+                string.Empty, string.Empty, null, string.Empty, null, true, UserPermission.All));
+            return;
+        }
+
+        existing.ReplacePassword(hash, salt);
+        existing.UpdateProfile(
+            existing.FirstName,
+            existing.LastName,
+            existing.BirthDate,
+            existing.JobTitle,
+            existing.Phone,
+            existing.Email,
+            existing.HireDate,
+            existing.Notes,
+            existing.Photo,
+            true,
+            UserPermission.All);
+        _users.Save(existing);
+    }
+}
