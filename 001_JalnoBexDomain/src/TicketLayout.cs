@@ -66,7 +66,7 @@ public static class TicketLayout
         var seen = new HashSet<TicketBlock>();
         var result = new List<TicketBlock>();
         // Empty tokens and spaces around keys are dropped, so "logo, ,name" yields two tokens.
-        foreach (var token in text.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        foreach (var token in text.Split(',').Select(t => t.Trim()).Where(t => t.Length > 0))
         {
             // Skips keys that match no block, blocks outside the given catalog and repeated
             // blocks, and the first occurrence keeps its position. With HeaderCatalog,

@@ -301,7 +301,7 @@ public class AddProductForm : Form
     /// Falls back to Piece when nothing is selected (index -1).
     /// </summary>
     private UnitOfMeasure SelectedUnit() =>
-        cboUnit.SelectedIndex < 0 ? UnitOfMeasure.Piece : (UnitOfMeasure)cboUnit.SelectedIndex;
+        cboUnit.SelectedIndex < 0 ? UnitOfMeasure.Pieza : (UnitOfMeasure)cboUnit.SelectedIndex;
 
     private void ApplyStockDecimalsForSelectedUnit()
     {
@@ -337,7 +337,7 @@ public class AddProductForm : Form
                 unit,
                 numMinStock.Value,
                 numDesiredStock.Value,
-                active: true, // El producto sigue activo al editar
+                isActive: true, // El producto sigue activo al editar
                 image: _imageBytes,
                 discountKind: _discountKind,
                 discountValue: _discountValue,

@@ -25,7 +25,7 @@ public sealed class BulkQuantityForm : Form
     {
         // The scale is used only for kilograms and only when a port name is given; every other
         // case gets the smaller manual layout.
-        var usaBascula = unit == UnitOfMeasure.Kilogram && !string.IsNullOrWhiteSpace(scalePort);
+        var usaBascula = unit == UnitOfMeasure.Kilogramo && !string.IsNullOrWhiteSpace(scalePort);
 
         Text = "Cantidad a vender";
         Size = usaBascula ? new Size(420, 280) : new Size(360, 200);

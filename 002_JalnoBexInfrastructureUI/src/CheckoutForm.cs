@@ -285,16 +285,16 @@ public class CheckoutForm : Form
         {
             var kind = cboTicketDiscount.SelectedIndex switch
             {
-                1 => DiscountKind.Porcentaje,
-                2 => DiscountKind.Fijo,
-                _ => DiscountKind.Ninguno
+                1 => DiscountKind.Percent,
+                2 => DiscountKind.FixedAmount,
+                _ => DiscountKind.None
             };
 
-            numTicketDiscount.Enabled = kind != DiscountKind.Ninguno;
+            numTicketDiscount.Enabled = kind != DiscountKind.None;
             // Percentage is capped at 99.99 so it can never remove the whole subtotal. The value
             // is clamped before the maximum is lowered. Example: switching from a fixed 150 to
             // percentage leaves 99.99. The ValueChanged this raises is absorbed by the flag.
-            var maxDiscount = kind == DiscountKind.Porcentaje ? 99.99m : 99999m;
+            var maxDiscount = kind == DiscountKind.Percent ? 99.99m : 99999m;
             if (numTicketDiscount.Value > maxDiscount)
                 numTicketDiscount.Value = maxDiscount;
             numTicketDiscount.Maximum = maxDiscount;
@@ -304,9 +304,9 @@ public class CheckoutForm : Form
             // 50% of 10.05 is 5.025, which becomes 5.03. A fixed amount is only rounded to cents.
             var discount = kind switch
             {
-                DiscountKind.Porcentaje => decimal.Round(
+                DiscountKind.Percent => decimal.Round(
                     _subtotal * numTicketDiscount.Value / 100m, 2, MidpointRounding.AwayFromZero),
-                DiscountKind.Fijo => decimal.Round(numTicketDiscount.Value, 2, MidpointRounding.AwayFromZero),
+                DiscountKind.FixedAmount => decimal.Round(numTicketDiscount.Value, 2, MidpointRounding.AwayFromZero),
                 _ => 0m
             };
 
@@ -366,16 +366,16 @@ public class CheckoutForm : Form
         // trusting the last live result.
         var kind = cboTicketDiscount.SelectedIndex switch
         {
-            1 => DiscountKind.Porcentaje,
-            2 => DiscountKind.Fijo,
-            _ => DiscountKind.Ninguno
+            1 => DiscountKind.Percent,
+            2 => DiscountKind.FixedAmount,
+            _ => DiscountKind.None
         };
 
         var discount = kind switch
         {
-            DiscountKind.Porcentaje => decimal.Round(
+            DiscountKind.Percent => decimal.Round(
                 _subtotal * numTicketDiscount.Value / 100m, 2, MidpointRounding.AwayFromZero),
-            DiscountKind.Fijo => decimal.Round(numTicketDiscount.Value, 2, MidpointRounding.AwayFromZero),
+            DiscountKind.FixedAmount => decimal.Round(numTicketDiscount.Value, 2, MidpointRounding.AwayFromZero),
             _ => 0m
         };
 

@@ -989,7 +989,7 @@ namespace JalnoBex.Infrastructure.UI
         /// </summary>
         private void OpenPurchaseSuggestion()
         {
-            if (!Allow(UserPermission.ViewReports)) return;
+            if (!Allow(UserPermission.Reports)) return;
             using var form = new PurchaseSuggestionForm(_getReorderSuggestionsUseCase);
             form.ShowDialog(this);
             RefreshStockAlerts();
@@ -998,14 +998,14 @@ namespace JalnoBex.Infrastructure.UI
 
         private void OpenReports()
         {
-            if (!Allow(UserPermission.ViewReports)) return;
+            if (!Allow(UserPermission.Reports)) return;
             using var form = new ReportsForm(_reportsUseCase, _appSettings);
             form.ShowDialog(this);
         }
 
         private void OpenGrossProfitReport()
         {
-            if (!Allow(UserPermission.ViewReports)) return;
+            if (!Allow(UserPermission.Reports)) return;
             using var form = new GrossProfitReportForm(_getGrossProfitSummaryUseCase);
             form.ShowDialog();
         }
@@ -1016,7 +1016,7 @@ namespace JalnoBex.Infrastructure.UI
         /// </summary>
         private void OpenCashClose(CashCutMode mode)
         {
-            if (!Allow(UserPermission.ManageCash)) return;
+            if (!Allow(UserPermission.Cash)) return;
             using var form = new CashCloseForm(
                 _getDailyCashSummaryUseCase,
                 _saveOpeningCashUseCase,
@@ -1029,7 +1029,7 @@ namespace JalnoBex.Infrastructure.UI
 
         private void OpenCashMovements()
         {
-            if (!Allow(UserPermission.ManageCash)) return;
+            if (!Allow(UserPermission.Cash)) return;
             using var form = new CashMovementsForm(_getCashMovementsUseCase, _registerCashMovementUseCase, _getDailyCashSummaryUseCase);
             form.ShowDialog();
         }
@@ -1041,7 +1041,7 @@ namespace JalnoBex.Infrastructure.UI
         /// </summary>
         private void OpenInventory()
         {
-            if (!Allow(UserPermission.ManageProducts)) return;
+            if (!Allow(UserPermission.Products)) return;
             using var form = new InventoryForm(
                 _listInventoryUseCase,
                 _productRepository,
@@ -1063,7 +1063,7 @@ namespace JalnoBex.Infrastructure.UI
         /// </summary>
         private void OpenKardex(Product? product = null)
         {
-            if (!Allow(UserPermission.ManageProducts)) return;
+            if (!Allow(UserPermission.Products)) return;
             using var form = new KardexForm(_getStockMovementsUseCase, _productRepository, product);
             form.ShowDialog(this);
         }
@@ -1079,9 +1079,9 @@ namespace JalnoBex.Infrastructure.UI
         {
             if (_openingCashPromptShown) return;
             _openingCashPromptShown = true;
-            if (_currentUser.Has(UserPermission.ManageProducts))
+            if (_currentUser.Has(UserPermission.Products))
                 OfferSeedCatalogIfNeeded();
-            if (_currentUser.Has(UserPermission.UseCart) || _currentUser.Has(UserPermission.ManageCash))
+            if (_currentUser.Has(UserPermission.Sell) || _currentUser.Has(UserPermission.Cash))
                 PromptOpeningCashIfNeeded();
             _backupTimer.Start();
             RunScheduledBackup();
@@ -1133,7 +1133,7 @@ namespace JalnoBex.Infrastructure.UI
         /// </summary>
         private void OpenLicense()
         {
-            using var form = new LicenseForm(_subscriptionService, trialExpired: false);
+            using var form = new LicenseForm(_subscriptionService, required: false);
             form.ShowDialog(this);
             RefreshLicenseStatus();
         }
@@ -1146,7 +1146,7 @@ namespace JalnoBex.Infrastructure.UI
             if (lblLicense == null)
                 return;
 
-            var pro = _subscriptionService.GetCurrentTier() == SubscriptionTier.Professional;
+            var pro = _subscriptionService.GetCurrentTier() == SubscriptionTier.Premium;
             lblLicense.Text = LicensePresentation.StatusBar(_subscriptionService);
             lblLicense.ForeColor = pro ? UiTheme.StatusOk : UiTheme.StatusWarn;
         }
@@ -1289,13 +1289,13 @@ namespace JalnoBex.Infrastructure.UI
             // function keys and other paths stay blocked too. The products menu stays visible for
             // report readers because it holds the purchase suggestion. The search context menu
             // items are disabled rather than hidden.
-            var sell = _currentUser.Has(UserPermission.UseCart);
+            var sell = _currentUser.Has(UserPermission.Sell);
             var sales = _currentUser.Has(UserPermission.ViewSales);
-            var catalog = _currentUser.Has(UserPermission.ManageProducts);
-            var importCat = _currentUser.Has(UserPermission.ImportCatalog);
-            var cash = _currentUser.Has(UserPermission.ManageCash);
-            var reportsRead = _currentUser.Has(UserPermission.ViewReports);
-            var businessCfg = _currentUser.Has(UserPermission.ConfigureBusiness);
+            var catalog = _currentUser.Has(UserPermission.Products);
+            var importCat = _currentUser.Has(UserPermission.ImportProducts);
+            var cash = _currentUser.Has(UserPermission.Cash);
+            var reportsRead = _currentUser.Has(UserPermission.Reports);
+            var businessCfg = _currentUser.Has(UserPermission.Settings);
             var usersAdm = _currentUser.Has(UserPermission.ManageUsers);
 
             mnuSales.Visible = sales;
@@ -1415,8 +1415,8 @@ namespace JalnoBex.Infrastructure.UI
             var style = row.DefaultCellStyle;
             style.BackColor = product.AlertLevel switch
             {
-                StockAlertLevel.BelowMinimum => UiTheme.StockWarn,
-                StockAlertLevel.OutOfStock => UiTheme.StockDanger,
+                StockAlertLevel.Warning => UiTheme.StockWarn,
+                StockAlertLevel.Critical => UiTheme.StockDanger,
                 _ => Color.White
             };
         }
@@ -1564,7 +1564,7 @@ namespace JalnoBex.Infrastructure.UI
         /// </summary>
         private void AddToCart(DataGridViewRow row)
         {
-            if (!Allow(UserPermission.UseCart, quiet: true))
+            if (!Allow(UserPermission.Sell, quiet: true))
                 return;
             string barcode = CellText(row, "Barcode");
             string name = CellText(row, "Name");
@@ -1579,7 +1579,7 @@ namespace JalnoBex.Infrastructure.UI
             if (product.Unit.AllowsDecimals())
             {
                 var peripherals = _appSettings.GetPeripheralSettings();
-                using var bulkForm = product.Unit == UnitOfMeasure.Kilogram && peripherals.HasScaleConfigured
+                using var bulkForm = product.Unit == UnitOfMeasure.Kilogramo && peripherals.HasScaleConfigured
                     ? new BulkQuantityForm(product.Name, product.Unit, product.Stock, peripherals.ScaleSerialPort, peripherals.ScaleBaudRate)
                     : new BulkQuantityForm(product.Name, product.Unit, product.Stock, null);
                 if (bulkForm.ShowDialog(this) != DialogResult.OK)
@@ -1751,7 +1751,7 @@ namespace JalnoBex.Infrastructure.UI
             foreach (var line in session.Lines)
             {
                 var product = _productRepository.GetByBarcode(line.Barcode);
-                var unit = product?.Unit ?? UnitOfMeasure.Piece;
+                var unit = product?.Unit ?? UnitOfMeasure.Pieza;
                 dgvCart.Rows.Add(
                     ProductImages.ForGrid(product?.Image),
                     line.Barcode,
@@ -1809,7 +1809,7 @@ namespace JalnoBex.Infrastructure.UI
         /// </summary>
         private void CreateNewCartSession()
         {
-            if (!Allow(UserPermission.UseCart, quiet: true))
+            if (!Allow(UserPermission.Sell, quiet: true))
                 return;
             if (_cartSessions.Count >= 5)
             {
@@ -1839,7 +1839,7 @@ namespace JalnoBex.Infrastructure.UI
 
         private void CycleToNextCart()
         {
-            if (!Allow(UserPermission.UseCart, quiet: true))
+            if (!Allow(UserPermission.Sell, quiet: true))
                 return;
             if (_cartSessions.Count <= 1)
             {
@@ -1859,7 +1859,7 @@ namespace JalnoBex.Infrastructure.UI
         /// </summary>
         private void CloseActiveCartSession()
         {
-            if (!Allow(UserPermission.UseCart, quiet: true))
+            if (!Allow(UserPermission.Sell, quiet: true))
                 return;
             if (_cartSessions.Count <= 1)
             {
@@ -1947,7 +1947,7 @@ namespace JalnoBex.Infrastructure.UI
         /// </summary>
         private void BtnCheckout_Click(object? sender, EventArgs e)
         {
-            if (!Allow(UserPermission.UseCart))
+            if (!Allow(UserPermission.Sell))
                 return;
             try
             {
@@ -2008,7 +2008,7 @@ namespace JalnoBex.Infrastructure.UI
         /// </summary>
         private void BtnOpenAddProduct_Click(object? sender, EventArgs e)
         {
-            if (!Allow(UserPermission.ManageProducts))
+            if (!Allow(UserPermission.Products))
                 return;
             using var form = new AddProductForm(_addProductUseCase);
             if (form.ShowDialog() == DialogResult.OK)
@@ -2046,7 +2046,7 @@ namespace JalnoBex.Infrastructure.UI
             }
 
             var logoRaster = TicketLogoPrinter.TryEncode(_appSettings, profile);
-            var result = _printSaleTicketUseCase.Execute(sale, profile, peripherals, printer, logoRaster, cutPaper: true);
+            var result = _printSaleTicketUseCase.Execute(sale, profile, peripherals, printer, logoRaster);
             if (!result.Success)
                 ShowTicketFallback(result.TicketText, result.Error);
         }
@@ -2068,7 +2068,7 @@ namespace JalnoBex.Infrastructure.UI
         /// </summary>
         private void OpenBusinessProfile()
         {
-            if (!Allow(UserPermission.ConfigureBusiness))
+            if (!Allow(UserPermission.Settings))
                 return;
             using var form = new BusinessProfileForm(_appSettings, _subscriptionService, _localBackup);
             form.ShowDialog(this);
@@ -2144,7 +2144,7 @@ namespace JalnoBex.Infrastructure.UI
         /// </summary>
         private void OpenPeripherals()
         {
-            if (!Allow(UserPermission.ConfigureBusiness))
+            if (!Allow(UserPermission.Settings))
                 return;
             StopSerialScanner();
             using var form = new PeripheralsForm(_appSettings);
@@ -2161,7 +2161,7 @@ namespace JalnoBex.Infrastructure.UI
         {
             StopSerialScanner();
             var settings = _appSettings.GetPeripheralSettings();
-            if (settings.ScannerMode != ScannerMode.SerialPort || string.IsNullOrWhiteSpace(settings.ScannerSerialPort))
+            if (settings.ScannerMode != ScannerMode.Serial || string.IsNullOrWhiteSpace(settings.ScannerSerialPort))
                 return;
 
             try
@@ -2300,14 +2300,14 @@ namespace JalnoBex.Infrastructure.UI
         /// </summary>
         private void BtnPlus_Click(object? sender, EventArgs e)
         {
-            if (!Allow(UserPermission.UseCart, quiet: true))
+            if (!Allow(UserPermission.Sell, quiet: true))
                 return;
             if (dgvCart.CurrentRow != null)
             {
                 var row = dgvCart.CurrentRow;
                 string barcode = CellText(row, "Barcode");
                 var product = _productRepository.GetByBarcode(barcode);
-                var unit = product?.Unit ?? UnitOfMeasure.Piece;
+                var unit = product?.Unit ?? UnitOfMeasure.Pieza;
                 decimal increment = unit.AllowsDecimals() ? 0.1m : 1m;
                 decimal newQty = Convert.ToDecimal(row.Cells["Qty"].Value) + increment;
                 if (product != null)
@@ -2332,14 +2332,14 @@ namespace JalnoBex.Infrastructure.UI
         /// </summary>
         private void BtnMinus_Click(object? sender, EventArgs e)
         {
-            if (!Allow(UserPermission.UseCart, quiet: true))
+            if (!Allow(UserPermission.Sell, quiet: true))
                 return;
             if (dgvCart.CurrentRow != null)
             {
                 var row = dgvCart.CurrentRow;
                 string barcode = CellText(row, "Barcode");
                 var product = _productRepository.GetByBarcode(barcode);
-                var unit = product?.Unit ?? UnitOfMeasure.Piece;
+                var unit = product?.Unit ?? UnitOfMeasure.Pieza;
                 decimal decrement = unit.AllowsDecimals() ? 0.1m : 1m;
                 decimal newQty = Convert.ToDecimal(row.Cells["Qty"].Value) - decrement;
                 if (newQty <= 0)
@@ -2367,7 +2367,7 @@ namespace JalnoBex.Infrastructure.UI
         /// </summary>
         private void BtnClearCart_Click(object? sender, EventArgs e)
         {
-            if (!Allow(UserPermission.UseCart))
+            if (!Allow(UserPermission.Sell))
                 return;
             if (dgvCart.Rows.Count > 0)
             {
@@ -2390,7 +2390,7 @@ namespace JalnoBex.Infrastructure.UI
         /// </summary>
         private void MenuEdit_Click(object? sender, EventArgs e)
         {
-            if (!Allow(UserPermission.ManageProducts))
+            if (!Allow(UserPermission.Products))
                 return;
             if (dgvSearch.CurrentRow != null)
             {
@@ -2417,7 +2417,7 @@ namespace JalnoBex.Infrastructure.UI
         /// </summary>
         private void BtnImportExcel_Click(object? sender, EventArgs e)
         {
-            if (!Allow(UserPermission.ImportCatalog))
+            if (!Allow(UserPermission.ImportProducts))
                 return;
             using OpenFileDialog ofd = new OpenFileDialog();
             ofd.Filter = "Archivos CSV (*.csv)|*.csv";
@@ -2433,7 +2433,7 @@ namespace JalnoBex.Infrastructure.UI
                         var entryMovements = importResult.Products
                             .Select(p => StockMovementFactory.Create(
                                 p,
-                                StockMovementKind.Entry,
+                                StockMovementKind.CargaInicial,
                                 decimal.Zero,
                                 p.Stock,
                                 p.Stock,
@@ -2508,7 +2508,7 @@ namespace JalnoBex.Infrastructure.UI
         /// </summary>
         private void MenuAudit_Click(object? sender, EventArgs e)
         {
-            if (!Allow(UserPermission.ManageProducts))
+            if (!Allow(UserPermission.Products))
                 return;
             if (dgvSearch.CurrentRow != null)
             {
@@ -2534,7 +2534,7 @@ namespace JalnoBex.Infrastructure.UI
         /// </summary>
         private void MenuHide_Click(object? sender, EventArgs e)
         {
-            if (!Allow(UserPermission.ManageProducts))
+            if (!Allow(UserPermission.Products))
                 return;
             if (dgvSearch.CurrentRow == null)
                 return;
@@ -2572,7 +2572,7 @@ namespace JalnoBex.Infrastructure.UI
         /// </summary>
         private void HideAllInventory()
         {
-            if (!Allow(UserPermission.ManageProducts))
+            if (!Allow(UserPermission.Products))
                 return;
             var confirm = MessageBox.Show(
                 "¿Ocultar todo el inventario del mostrador?\n\nLos productos dejarán de aparecer en búsquedas y en el lector. Las ventas y el kárdex se conservan. Los carritos abiertos se vacían.",
@@ -2610,7 +2610,7 @@ namespace JalnoBex.Infrastructure.UI
         /// </summary>
         private void MenuKardex_Click(object? sender, EventArgs e)
         {
-            if (!Allow(UserPermission.ManageProducts))
+            if (!Allow(UserPermission.Products))
                 return;
             if (dgvSearch.CurrentRow != null)
             {

@@ -164,10 +164,10 @@ namespace JalnoBex.Infrastructure.UI
                 Width = 200
             };
             cboKind.Items.Add(new KindFilterItem(null, "Todos"));
-            cboKind.Items.Add(new KindFilterItem(StockMovementKind.Sale, "Venta"));
-            cboKind.Items.Add(new KindFilterItem(StockMovementKind.InventoryAudit, "Ajuste de Auditoría"));
-            cboKind.Items.Add(new KindFilterItem(StockMovementKind.InitialLoad, "Carga Inicial"));
-            cboKind.Items.Add(new KindFilterItem(StockMovementKind.Return, "Devolución"));
+            cboKind.Items.Add(new KindFilterItem(StockMovementKind.Venta, "Venta"));
+            cboKind.Items.Add(new KindFilterItem(StockMovementKind.AjusteAuditoria, "Ajuste de Auditoría"));
+            cboKind.Items.Add(new KindFilterItem(StockMovementKind.CargaInicial, "Carga Inicial"));
+            cboKind.Items.Add(new KindFilterItem(StockMovementKind.Devolucion, "Devolución"));
             cboKind.SelectedIndex = 0;
             txtBarcode = new TextBox { Dock = DockStyle.Fill };
             txtBarcode.KeyDown += (_, e) =>

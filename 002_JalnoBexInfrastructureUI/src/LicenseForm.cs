@@ -145,7 +145,7 @@ public sealed class LicenseForm : Form {
 	/// last licence reload replaces the trial detail, so a rejected licence file is explained.
 	/// </summary>
 	private void ShowStatus() {
-		var paid = _subscription.GetCurrentTier() == SubscriptionTier.Paid;
+		var paid = _subscription.GetCurrentTier() == SubscriptionTier.Premium;
 		_status.Text = LicensePresentation.Title(_subscription);
 		_status.ForeColor = paid ? UiTheme.StatusOk : UiTheme.StatusWarn;
 		var detail = LicensePresentation.Detail(_subscription);
@@ -160,7 +160,7 @@ public sealed class LicenseForm : Form {
 	/// open.
 	/// </summary>
 	private void FinishIfRequired() {
-		if (!_required || _subscription.GetCurrentTier() != SubscriptionTier.Paid) {
+		if (!_required || _subscription.GetCurrentTier() != SubscriptionTier.Premium) {
 			return;
 		}
 		DialogResult = DialogResult.OK;
@@ -290,7 +290,7 @@ internal static class LicensePresentation {
 	}
 
 	private static LicensePayload? PaidLicense(LocalSubscriptionService subscription) {
-		return subscription.GetCurrentTier() == SubscriptionTier.Paid
+		return subscription.GetCurrentTier() == SubscriptionTier.Premium
 			? subscription.CurrentLicense
 			: null;
 	}

@@ -53,7 +53,7 @@ public sealed class LocalSubscriptionService : ISubscriptionService {
 
 	public SubscriptionTier GetCurrentTier() {
 		lock (_gate) {
-			return IsPaid(_payload) ? SubscriptionTier.Paid : SubscriptionTier.Free;
+			return IsPaid(_payload) ? SubscriptionTier.Premium : SubscriptionTier.Free;
 		}
 	}
 

@@ -236,7 +236,7 @@ public class PurchaseSuggestionForm : Form
             // the danger colour, not the warning one.
             if (line.IsOutOfStock)
                 style.BackColor = UiTheme.StockDanger;
-            else if (line.AlertLevel == StockAlertLevel.BelowMinimum)
+            else if (line.AlertLevel == StockAlertLevel.Warning)
                 style.BackColor = UiTheme.StockWarn;
             else
                 style.BackColor = Color.White;
@@ -482,7 +482,7 @@ internal sealed class ReorderSuggestionPrintDocument : PrintDocument
             using var alert = new SolidBrush(Color.FromArgb(40, 220, 80, 80));
             g.FillRectangle(alert, margin.Left, y, 4f, rowHeight);
         }
-        else if (line.AlertLevel == StockAlertLevel.BelowMinimum)
+        else if (line.AlertLevel == StockAlertLevel.Warning)
         {
             using var alert = new SolidBrush(Color.FromArgb(50, 230, 180, 40));
             g.FillRectangle(alert, margin.Left, y, 4f, rowHeight);

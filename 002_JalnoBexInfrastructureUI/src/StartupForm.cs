@@ -107,7 +107,7 @@ internal sealed class StartupForm : Form
             return;
 
         var subscriptionService = new LocalSubscriptionService();
-        var isPaid = subscriptionService.GetCurrentTier() == SubscriptionTier.Paid;
+        var isPaid = subscriptionService.GetCurrentTier() == SubscriptionTier.Premium;
         var hasTrial = !isPaid && subscriptionService.ReadTrial(true).IsActive;
 
         // Without the paid tier or an active trial, the licence dialog must both return OK and
@@ -115,7 +115,7 @@ internal sealed class StartupForm : Form
         if (!isPaid && !hasTrial)
         {
             using var licenseForm = new LicenseForm(subscriptionService, true);
-            if (licenseForm.ShowDialog(this) != DialogResult.OK || subscriptionService.GetCurrentTier() != SubscriptionTier.Paid)
+            if (licenseForm.ShowDialog(this) != DialogResult.OK || subscriptionService.GetCurrentTier() != SubscriptionTier.Premium)
             {
                 Close();
                 return;

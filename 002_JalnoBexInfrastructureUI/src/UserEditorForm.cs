@@ -133,13 +133,13 @@ internal sealed class UserEditorForm : Form
         var perms = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoSize = true };
         // Every AddFlag call must run before the permission setup below, which reads _permissions.
         AddFlag(perms, UserPermission.Sell, "Vender (cobrar y carrito)");
-        AddFlag(perms, UserPermission.History, "Ver ventas y devoluciones");
-        AddFlag(perms, UserPermission.Catalog, "Productos, inventario y kárdex");
-        AddFlag(perms, UserPermission.Import, "Importar CSV");
+        AddFlag(perms, UserPermission.ViewSales, "Ver ventas y devoluciones");
+        AddFlag(perms, UserPermission.Products, "Productos, inventario y kárdex");
+        AddFlag(perms, UserPermission.ImportProducts, "Importar CSV");
         AddFlag(perms, UserPermission.Cash, "Caja (movimientos, corte X y Z)");
         AddFlag(perms, UserPermission.Reports, "Reportes");
-        AddFlag(perms, UserPermission.Configure, "Configuración (negocio y periféricos)");
-        AddFlag(perms, UserPermission.Users, "Administrar usuarios");
+        AddFlag(perms, UserPermission.Settings, "Configuración (negocio y periféricos)");
+        AddFlag(perms, UserPermission.ManageUsers, "Administrar usuarios");
         Add(grid, ref row, "Permisos", perms, 180);
 
         // The built-in administrator keeps its username, password, active state and permissions

@@ -277,7 +277,7 @@ public static class HardwareSeedCatalog
         var openings = products
             .Select(product => StockMovementFactory.Create(
                 product,
-                StockMovementKind.Adjustment,
+                StockMovementKind.CargaInicial,
                 0m,
                 product.Stock,
                 product.Stock,

@@ -679,7 +679,7 @@ namespace JalnoBex.Infrastructure.Persistence
                     Convert.ToDecimal(reader.GetValue(3)),   // cantidades fraccionarias (migración 006)
                     reader.GetDecimal(4),
                     reader.IsDBNull(5) ? 0m : reader.GetDecimal(5),
-                    reader.IsDBNull(6) ? UnitOfMeasure.Pza : UnitOfMeasureExtensions.ParseOrDefault(reader.GetString(6))
+                    reader.IsDBNull(6) ? UnitOfMeasure.Pieza : UnitOfMeasureExtensions.ParseOrDefault(reader.GetString(6))
                 ));
             }
 
@@ -990,7 +990,7 @@ namespace JalnoBex.Infrastructure.Persistence
                     // DiscountAmount se aplica a nivel de venta, no de línea:
                     // se pliega en el único renglón de resumen para que el historial muestre
                     // el total correcto sin inventar un detalle por línea.
-                    new SaleItem(Guid.Empty, "", "Resumen", 1, total + discountAmount, 0, UnitOfMeasure.Pza)
+                    new SaleItem(Guid.Empty, "", "Resumen", 1, total + discountAmount, 0, UnitOfMeasure.Pieza)
                 },
                 paymentMethod,
                 cardReference,
@@ -1012,7 +1012,7 @@ namespace JalnoBex.Infrastructure.Persistence
             // quedar redondeada a esa escala (migración 006).
             var unit = reader.FieldCount > 6 && !reader.IsDBNull(6)
                 ? UnitOfMeasureExtensions.ParseOrDefault(reader.GetString(6))
-                : UnitOfMeasure.Pza;
+                : UnitOfMeasure.Pieza;
             var decimals = UnitOfMeasureExtensions.MaxDecimalPlaces(unit);
             // Rounds to the unit's MaxDecimalPlaces, with halves going away from zero: with 3
             // places 2.4565 becomes 2.457, and with 0 places 2.5 becomes 3. Convert.ToDecimal

@@ -34,10 +34,10 @@ namespace JalnoBex.Application
 
             var initialMovement = StockMovementFactory.Create(
                 newProduct,
-                StockMovementKind.ProductCreated,
-                quantityDelta: 0m,
-                previousStock: newProduct.Stock,
-                newStock: newProduct.Stock,
+                StockMovementKind.CargaInicial,
+                quantityBefore: 0m,
+                quantityDelta: newProduct.Stock,
+                quantityAfter: newProduct.Stock,
                 notes: "Alta de producto");
 
             _productRepository.SaveWithStockMovement(newProduct, initialMovement);

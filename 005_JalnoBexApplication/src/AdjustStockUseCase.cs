@@ -29,7 +29,7 @@ namespace JalnoBex.Application
 
             var movement = StockMovementFactory.CreateIfChanged(
                 product,
-                StockMovementKind.StockAdjustment,
+                StockMovementKind.AjusteAuditoria,
                 previousStock,
                 quantityDelta,
                 notes: string.IsNullOrWhiteSpace(notes) ? "Ajuste de auditoría" : notes);

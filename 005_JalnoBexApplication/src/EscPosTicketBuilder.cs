@@ -12,7 +12,7 @@ public static class EscPosTicketBuilder
     private static readonly Encoding Latin1 = Encoding.Latin1;
 
     public static byte[] Build(string ticketText, bool openDrawer, int drawerPin) =>
-        Build(new TicketDocument { Pieces = [.. TicketPiece.Lines(ticketText)] }, null, openDrawer, drawerPin);
+        Build(new TicketDocument { Pieces = [TicketPiece.Lines(ticketText)] }, null, openDrawer, drawerPin);
 
     public static byte[] Build(TicketDocument document, byte[]? logoRaster, bool openDrawer, int drawerPin)
     {

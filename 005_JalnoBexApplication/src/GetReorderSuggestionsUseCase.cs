@@ -14,7 +14,7 @@ public sealed class ReorderSuggestionsSummary
     {
         Lines = lines;
         OutOfStockCount = lines.Count(l => l.IsOutOfStock);
-        BelowMinimumCount = lines.Count(l => !l.IsOutOfStock && l.AlertLevel == StockAlertLevel.Low);
+        BelowMinimumCount = lines.Count(l => !l.IsOutOfStock && l.AlertLevel == StockAlertLevel.Warning);
         TotalSuggestedUnits = lines.Sum(l => l.SuggestedOrderQty);
     }
 }

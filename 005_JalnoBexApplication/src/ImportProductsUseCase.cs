@@ -120,7 +120,7 @@ public class ImportProductsUseCase
 
                 // Without a Unit column every product defaults to Piece; MinStock and DesiredStock
                 // default to zero.
-                var unit = UnitOfMeasure.Piece;
+                var unit = UnitOfMeasure.Pieza;
                 if (colUnit >= 0)
                 {
                     var unitText = cols[colUnit].Trim();

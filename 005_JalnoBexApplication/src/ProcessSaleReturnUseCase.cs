@@ -72,7 +72,7 @@ public class ProcessSaleReturnUseCase
                 // of the return id in upper case.
                 movements.Add(StockMovementFactory.Create(
                     product,
-                    StockMovementKind.Return,
+                    StockMovementKind.Devolucion,
                     previous,
                     line.Quantity,
                     product.Stock,
@@ -87,7 +87,7 @@ public class ProcessSaleReturnUseCase
         var movement = new CashMovement(
             Guid.NewGuid(),
             DateTime.Today,
-            CashMovementKind.Withdrawal,
+            CashMovementKind.Salida,
             saleReturn.Amount,
             $"Devolución ticket {reference}",
             saleReturn.CreatedAt);

@@ -56,7 +56,7 @@ public class ProcessSaleUseCase
             // number, and the stock after it.
             movements.Add(StockMovementFactory.Create(
                 product,
-                StockMovementKind.Sale,
+                StockMovementKind.Venta,
                 previousStock,
                 -dto.Quantity,
                 product.Stock,

@@ -226,7 +226,7 @@ namespace JalnoBex.Application
             // nothing.
             switch (block)
             {
-                case TicketBlock.BusinessName:
+                case TicketBlock.Name:
                     if (!string.IsNullOrWhiteSpace(profile.BusinessName))
                         AppendCentered(buffer, profile.BusinessName.Trim(), width);
                     break;
@@ -250,15 +250,15 @@ namespace JalnoBex.Application
                     if (!string.IsNullOrWhiteSpace(profile.Website))
                         AppendCentered(buffer, profile.Website.Trim(), width);
                     break;
-                case TicketBlock.ThankYouMessage:
+                case TicketBlock.Thanks:
                     if (!string.IsNullOrWhiteSpace(profile.ThankYouMessage))
                         AppendCentered(buffer, profile.ThankYouMessage.Trim(), width);
                     break;
-                case TicketBlock.ReturnPolicy:
+                case TicketBlock.Policy:
                     if (!string.IsNullOrWhiteSpace(profile.ReturnPolicy))
                         AppendCentered(buffer, profile.ReturnPolicy.Trim(), width);
                     break;
-                case TicketBlock.FooterNote:
+                case TicketBlock.Note:
                     if (!string.IsNullOrWhiteSpace(profile.FooterNote))
                         AppendCentered(buffer, profile.FooterNote.Trim(), width);
                     break;

@@ -29,7 +29,7 @@ namespace JalnoBex.Application
 
             var movement = StockMovementFactory.CreateIfChanged(
                 updatedProduct,
-                StockMovementKind.Edition,
+                StockMovementKind.AjusteAuditoria,
                 original.Stock,
                 updatedProduct.Stock,
                 notes: "Edición de producto");

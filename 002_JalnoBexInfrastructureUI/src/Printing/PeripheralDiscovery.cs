@@ -208,8 +208,7 @@ internal static partial class PeripheralDiscovery
     private static string BluetoothChoice(string device, string port) =>
         device + " (Bluetooth " + port + ")";
 
-    [GeneratedRegex(@"\(Bluetooth (COM\d+)\)$", RegexOptions.IgnoreCase)]
-    private static partial Regex BluetoothChoicePattern();
+    private static Regex BluetoothChoicePattern() => new(@"\(Bluetooth (COM\d+)\)$", RegexOptions.IgnoreCase);
 
     // ------------------------------------------------------ Puertos COM / serie
 
@@ -288,11 +287,9 @@ internal static partial class PeripheralDiscovery
     /// The lookarounds reject runs longer than twelve hex digits, so a longer hex run never yields
     /// a twelve-digit slice.
     /// </summary>
-    [GeneratedRegex("(?<![0-9A-F])([0-9A-F]{12})(?![0-9A-F])", RegexOptions.IgnoreCase)]
-    private static partial Regex BluetoothAddressPattern();
+    private static Regex BluetoothAddressPattern() => new("(?<![0-9A-F])([0-9A-F]{12})(?![0-9A-F])", RegexOptions.IgnoreCase);
 
-    [GeneratedRegex(@"\((COM\d+)\)", RegexOptions.IgnoreCase)]
-    private static partial Regex ComPortPattern();
+    private static Regex ComPortPattern() => new(@"\((COM\d+)\)", RegexOptions.IgnoreCase);
 
     /// <summary>
     /// Dispositivos presentes de la clase "Printers" cuyo nombre no coincide con

@@ -15,7 +15,7 @@ internal static class ThermalPrinterFactory
         {
             PrinterTransport.Windows => new WindowsRawPrinter(settings.WindowsPrinterName),
             PrinterTransport.Serial => new SerialThermalPrinter(settings.PrinterSerialPort, settings.PrinterBaudRate),
-            PrinterTransport.TcpNetwork => new NetworkThermalPrinter(settings.NetworkHost, settings.NetworkPort),
+            PrinterTransport.Network => new NetworkThermalPrinter(settings.NetworkHost, settings.NetworkPort),
             _ => throw new InvalidOperationException("No hay impresora térmica configurada."),
         };
 }
