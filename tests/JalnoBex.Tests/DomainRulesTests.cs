@@ -68,6 +68,46 @@ public class DomainRulesTests
         Assert.Throws<ArgumentException>(() => StockMovement.ParseKind("EDICION"));
         Assert.Equal("SALIDA", CashMovement.ToKindCode(CashMovement.ParseKind("salida")));
     }
+
+    [Fact]
+    public void Ticket_follows_the_layouts_and_its_bytes_pulse_the_drawer_only_when_asked()
+    {
+        var item = new SaleItem(Guid.NewGuid(), "750100", "Martillo", 2m, 120m, 60m, UnitOfMeasure.Pieza);
+        var sale = new Sale(Guid.NewGuid(), new DateTime(2026, 12, 18, 10, 30, 0), [item], "EFECTIVO", "", amountReceived: 300m);
+        var profile = BusinessTicketProfile.Default();
+        profile.BusinessName = "Ferretería Luna";
+        profile.Phone = "555 123";
+        profile.HeaderLayout = [TicketBlock.Name];
+        profile.FooterLayout = [TicketBlock.Logo, TicketBlock.Thanks];
+
+        var document = TicketFormatter.Generate(sale, profile);
+        Assert.Contains("Ferretería Luna", document.Text);
+        Assert.DoesNotContain("555 123", document.Text);
+        Assert.Contains("¡Gracias por su compra!", document.Text);
+        Assert.Contains(document.Pieces, piece => piece.IsLogo);
+        Assert.All(document.Text.Split('\n'), line => Assert.True(line.TrimEnd('\r').Length <= 32, line));
+
+        var logo = new byte[] { 0x1D, 0x76, 0x30, 0x00 };
+        var withDrawer = EscPosTicketBuilder.Build(document, logo, openDrawer: true, drawerPin: 1);
+        var withoutDrawer = EscPosTicketBuilder.Build(document, logo, openDrawer: false, drawerPin: 1);
+        Assert.True(Contains(withDrawer, EscPosTicketBuilder.DrawerPulse(1)));
+        Assert.False(Contains(withoutDrawer, EscPosTicketBuilder.DrawerPulse(1)));
+        Assert.True(Contains(withoutDrawer, logo));
+        Assert.Equal(new byte[] { 0x1D, 0x56, 0x42, 0x00 }, withoutDrawer.Skip(withoutDrawer.Length - 4));
+    }
+
+    [Fact]
+    public void Units_parse_by_name_and_fall_back_to_piece()
+    {
+        Assert.Equal(UnitOfMeasure.Metro, UnitOfMeasureExtensions.ParseOrDefault(" metro "));
+        Assert.Equal(UnitOfMeasure.Pieza, UnitOfMeasureExtensions.ParseOrDefault("7"));
+        Assert.False(UnitOfMeasureExtensions.TryParse("", out _));
+        Assert.Equal(3, UnitOfMeasure.Kilogramo.MaxDecimalPlaces());
+        Assert.Equal(0, UnitOfMeasure.Pieza.MaxDecimalPlaces());
+    }
+
+    private static bool Contains(byte[] haystack, byte[] needle) =>
+        Enumerable.Range(0, haystack.Length - needle.Length + 1).Any(i => haystack.Skip(i).Take(needle.Length).SequenceEqual(needle));
 }
 
 internal static class DateOnlyTestExtensions
