@@ -1,5 +1,6 @@
 /*
- * Holds the licensing service's base address as one static read-only property.
+ * Holds the licensing service's base address as one static read-only property, read from the
+ * JALNOBEX_LICENSE_API_URL environment variable (empty when unset: no server).
  */
 namespace JalnoBex.Infrastructure.UI;
 
@@ -8,5 +9,5 @@ namespace JalnoBex.Infrastructure.UI;
 /// </summary>
 internal static class LicenseApiSettings
 {
-    public static string BaseUrl => "";
+    public static string BaseUrl => Environment.GetEnvironmentVariable("JALNOBEX_LICENSE_API_URL") ?? "";
 }
