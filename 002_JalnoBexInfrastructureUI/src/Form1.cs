@@ -900,6 +900,7 @@ namespace JalnoBex.Infrastructure.UI
                 },
                 DefaultCellStyle = new DataGridViewCellStyle
                 {
+                    Font = UiTheme.Ui,
                     SelectionBackColor = Color.FromArgb(51, 153, 255),
                     SelectionForeColor = Color.White
                 },
