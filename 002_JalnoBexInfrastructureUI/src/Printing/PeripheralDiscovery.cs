@@ -299,9 +299,7 @@ internal static partial class PeripheralDiscovery
         IReadOnlyList<string> installed)
     {
         var results = new List<string>();
-        // A static readonly field cannot be passed by ref, so the GUID is copied to a local first.
-        var guid = GuidClassPrinters;
-        var set = SetupDiGetClassDevsW(ref guid, null, IntPtr.Zero, DigcfPresent);
+        var set = OpenPresentSet(GuidClassPrinters);
         if (set == InvalidHandle)
         {
             return results;
@@ -399,9 +397,7 @@ internal static partial class PeripheralDiscovery
     private static List<DeviceSnapshot> EnumeratePresent(Guid classGuid)
     {
         var results = new List<DeviceSnapshot>();
-        // classGuid is a by-value parameter, so it can be passed by ref directly, unlike the
-        // static field used in PrinterDevicesWithoutQueue.
-        var set = SetupDiGetClassDevsW(ref classGuid, null, IntPtr.Zero, DigcfPresent);
+        var set = OpenPresentSet(classGuid);
         if (set == InvalidHandle)
         {
             return results;
@@ -426,6 +422,16 @@ internal static partial class PeripheralDiscovery
         }
 
         return results;
+    }
+
+    /// <summary>
+    /// Where SetupAPI does not exist (Mono on Linux), there is no device set, as when the call
+    /// fails, so discovery lists only what the rest of the machine offers.
+    /// </summary>
+    private static IntPtr OpenPresentSet(Guid classGuid)
+    {
+        try { return SetupDiGetClassDevsW(ref classGuid, null, IntPtr.Zero, DigcfPresent); }
+        catch (DllNotFoundException) { return InvalidHandle; }
     }
 
     private static string? ReadInstanceId(IntPtr set, ref SpDevInfoData data)

@@ -1,6 +1,7 @@
 /*
  * Sends an already-built ESC/POS payload to a printer on a COM port. The port is opened for each
- * Write call and closed again by the using declaration.
+ * Write call and closed again by the using declaration. A device file the serial port cannot open
+ * under Mono (a pseudo-terminal) is written as a plain file.
  */
 using System.IO.Ports;
 using JalnoBex.Application;
@@ -37,7 +38,18 @@ internal sealed class SerialThermalPrinter : IThermalPrinter
             WriteTimeout = 4_000,
             Handshake = Handshake.None,
         };
-        port.Open();
+        try
+        {
+            port.Open();
+        }
+        catch (IOException) when (File.Exists(_portName))
+        {
+            // Mono 6.8 cannot open a port without modem lines, such as a Linux pseudo-terminal
+            // (setting DTR fails from kernel 5.13 on); that device takes the bytes as a file.
+            using var device = new FileStream(_portName, FileMode.Open, FileAccess.Write);
+            device.Write(payload, 0, payload.Length);
+            return;
+        }
         port.Write(payload, 0, payload.Length);
     }
 }
