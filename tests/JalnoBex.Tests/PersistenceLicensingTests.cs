@@ -304,8 +304,9 @@ public class PersistenceLicensingTests
         var context = data.NewContext();
         var (repo, _) = Shop(data, P("A", 1m));
         var backups = new LocalBackupService(context, new SqliteAppSettingsStore(context));
+        var earlier = backups.ListRecent().Select(c => c.Path).ToList();
         backups.CreateBackup();
-        var copy = backups.ListRecent().First();
+        var copy = backups.ListRecent().Single(c => !earlier.Contains(c.Path));
         try
         {
             Assert.StartsWith("posly_", Path.GetFileName(copy.Path));
