@@ -291,7 +291,9 @@ internal sealed class UserEditorForm : Form
     private static void Add(TableLayoutPanel grid, ref int row, string label, Control editor, int height = 32)
     {
         grid.RowStyles.Add(new RowStyle(SizeType.Absolute, height));
-        grid.Controls.Add(new Label { Text = label, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft }, 0, row);
+        // Anchored on all sides rather than docked: it fills the cell all the same, and Mono's
+        // AutoScroll counts only undocked controls, so the lower rows stay reachable there.
+        grid.Controls.Add(new Label { Text = label, Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right, TextAlign = ContentAlignment.MiddleLeft }, 0, row);
         grid.Controls.Add(editor, 1, row);
         row++;
     }
