@@ -900,6 +900,8 @@ namespace JalnoBex.Infrastructure.UI
                 },
                 DefaultCellStyle = new DataGridViewCellStyle
                 {
+                    Font = UiTheme.Ui,
+                    ForeColor = UiTheme.Text,
                     SelectionBackColor = Color.FromArgb(51, 153, 255),
                     SelectionForeColor = Color.White
                 },

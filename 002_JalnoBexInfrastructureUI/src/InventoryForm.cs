@@ -197,6 +197,7 @@ public class InventoryForm : Form
             DefaultCellStyle = new DataGridViewCellStyle
             {
                 Font = UiTheme.Ui,
+                ForeColor = UiTheme.Text,
                 SelectionBackColor = Color.FromArgb(210, 225, 245),
                 SelectionForeColor = Color.Black
             },

@@ -148,6 +148,7 @@ namespace JalnoBex.Infrastructure.UI
                 Format = DateTimePickerFormat.Short,
                 Dock = DockStyle.Left,
                 Width = 140,
+                MinimumSize = new Size(140, 0),
                 Value = DateTime.Today.AddDays(-30)
             };
             dtpTo = new DateTimePicker
@@ -155,6 +156,7 @@ namespace JalnoBex.Infrastructure.UI
                 Format = DateTimePickerFormat.Short,
                 Dock = DockStyle.Left,
                 Width = 140,
+                MinimumSize = new Size(140, 0),
                 Value = DateTime.Today
             };
             cboKind = new ComboBox
@@ -294,6 +296,7 @@ namespace JalnoBex.Infrastructure.UI
                 DefaultCellStyle = new DataGridViewCellStyle
                 {
                     Font = UiTheme.Ui,
+                    ForeColor = UiTheme.Text,
                     SelectionBackColor = Color.FromArgb(210, 225, 245),
                     SelectionForeColor = Color.Black
                 }

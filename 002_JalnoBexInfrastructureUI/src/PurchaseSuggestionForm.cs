@@ -126,6 +126,7 @@ public class PurchaseSuggestionForm : Form
             DefaultCellStyle = new DataGridViewCellStyle
             {
                 Font            = UiTheme.Ui,
+                ForeColor       = UiTheme.Text,
                 SelectionBackColor = Color.FromArgb(210, 225, 245),
                 SelectionForeColor = Color.Black
             }
@@ -338,8 +339,8 @@ internal sealed class ReorderSuggestionPrintDocument : PrintDocument
     private int _rowIndex;
     private int _pageNumber;
     /// <summary>
-    /// Used only for the Página X de Y footer; set from an estimate, not from the actual page
-    /// breaks.
+    /// Used only for the Página X de Y footer; the first page replaces the estimate with the count
+    /// of rows that really fit on a page.
     /// </summary>
     private int _totalPages = 1;
 
@@ -390,6 +391,8 @@ internal sealed class ReorderSuggestionPrintDocument : PrintDocument
         // drawn at 36 units above it.
         var bottomLimit = margin.Bottom - footerReserve;
         var pageStartRow = _rowIndex;
+        if (_pageNumber == 1)
+            _totalPages = Math.Max(1, (int)Math.Ceiling(_lines.Count / Math.Max(1f, (float)Math.Floor((bottomLimit - y) / rowHeight))));
 
         // A row is drawn only if its full 20-unit height fits above bottomLimit; otherwise the
         // loop breaks and that row starts the next page.
