@@ -28,7 +28,7 @@ namespace JalnoBex.Application
                 {
                     throw new InvalidOperationException(
                         "Has alcanzado el límite de 100 productos de la prueba gratuita.\n\n" +
-                        "La prueba gratis dura 14 días y permite hasta 100 productos. Para seguir usando Ixvolia sin límite de productos y con respaldo en la nube, activa una licencia mensual, anual o vitalicia.");
+                        FreeTierLimits.PremiumUpsell);
                 }
             }
 
