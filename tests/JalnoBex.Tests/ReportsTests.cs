@@ -1,12 +1,13 @@
 // Issue 7: gross profit, the reports window and its exports, each driven through its window as Form1 opens it,
 // over a shop whose sales, returns, cash movements and closed day were made through the program's use cases.
+using System.Diagnostics;
 using System.Drawing.Imaging;
+using System.Text;
 using ClosedXML.Excel;
 using JalnoBex.Application;
 using JalnoBex.Domain;
 using JalnoBex.Infrastructure.Persistence;
 using JalnoBex.Infrastructure.UI;
-using PdfSharp.Pdf.IO;
 using Xunit;
 
 namespace JalnoBex.Tests;
@@ -225,6 +226,50 @@ public class ReportsTests
             Assert.False(Named<Button>(form, "btnExcel").Enabled);
             Named<DateTimePicker>(form, "dtpStart").Value = Today.AddDays(-366);
             Assert.Equal(4, Rows(form).Length);
+        }
+    }
+
+    [Fact]
+    public void Export_writes_the_report_on_screen_to_xlsx_and_pdf()
+    {
+        using var shop = new Shop();
+        var profile = shop.Settings.GetTicketProfile();
+        profile.BusinessName = "Ferretería Luna";
+        shop.Settings.SaveTicketProfile(profile);
+        using var form = shop.OpenReports();
+        Choose(form, "Corte de caja");
+        Period(form, Yesterday, Today);
+        var folder = Path.Combine(Path.GetTempPath(), "jalnobex-export-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        try
+        {
+            var xlsx = Path.Combine(folder, "corte.xlsx");
+            SaveThroughDialog(xlsx, Named<Button>(form, "btnExcel"));
+            using (var book = new XLWorkbook(xlsx))
+            {
+                Assert.Equal(["Totales", "Detalle", "Graficas"], book.Worksheets.Select(sheet => sheet.Name));
+                var totals = book.Worksheet("Totales");
+                Assert.Equal("Corte de caja", totals.Cell(1, 1).GetString());
+                Assert.Equal(Rows(form, "dgvTotals").Select(row => row[1]),
+                    Enumerable.Range(4, 6).Select(row => totals.Cell(row, 2).GetString()));
+                var detail = book.Worksheet("Detalle");
+                Assert.Equal(Rows(form)[1], Enumerable.Range(1, 11).Select(column => detail.Cell(3, column).GetString()));
+                Assert.Single(book.Worksheet("Graficas").Pictures);
+            }
+
+            // The PDF carries the business name, the totals and every row shown (pdftotext, from poppler-utils).
+            var pdf = Path.Combine(folder, "corte.pdf");
+            SaveThroughDialog(pdf, Named<Button>(form, "btnPdf"));
+            using var text = Process.Start(new ProcessStartInfo("pdftotext", $"-layout \"{pdf}\" -")
+                { UseShellExecute = false, RedirectStandardOutput = true, StandardOutputEncoding = Encoding.UTF8 })!;
+            var lines = text.StandardOutput.ReadToEnd().Split('\n');
+            Assert.Contains(lines, line => line.Trim() == "Ferretería Luna");
+            Assert.All(Rows(form, "dgvTotals"), total => Assert.Contains(lines, line => line.Contains(total[0]) && line.TrimEnd().EndsWith(total[1])));
+            Assert.All(Rows(form), row => Assert.Contains(lines, line => line.TrimStart().StartsWith(row[0] + " ") && line.Contains(row[^1])));
+        }
+        finally
+        {
+            Directory.Delete(folder, recursive: true);
         }
     }
 
