@@ -77,10 +77,12 @@ public class PdfTests
         timer.Tick += (_, _) =>
         {
             // Mono's save dialog: put the full path in the file name box that holds the proposed name, then Save.
-            var dialog = System.Windows.Forms.Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != owner);
-            if (dialog is null) return;
+            var name = System.Windows.Forms.Application.OpenForms.Cast<Form>().Where(f => f != owner)
+                .SelectMany(Controls).OfType<ComboBox>().FirstOrDefault(box => box.Text == "inventario.pdf");
+            if (name is null) return;
             timer.Stop();
-            Controls(dialog).OfType<ComboBox>().First(box => box.Text == "inventario.pdf").Text = pdf;
+            var dialog = name.FindForm();
+            name.Text = pdf;
             ((Button)dialog.AcceptButton).PerformClick();
         };
         timer.Start();

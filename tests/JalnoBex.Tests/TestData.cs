@@ -1,5 +1,7 @@
 // Test helper: points the program's data folder (LocalApplicationData, read through XDG_DATA_HOME under
 // Mono) at a new empty folder, so each test starts on a clean install.
+// The tests name Windows Forms' own NumericUpDown; the program's windows use their Mono stand-in, a subclass.
+global using NumericUpDown = System.Windows.Forms.NumericUpDown;
 using JalnoBex.Infrastructure.Persistence;
 using Xunit;
 
