@@ -2223,7 +2223,7 @@ namespace JalnoBex.Infrastructure.UI
         }
 
         /// <summary>
-        /// Runs on every close path, including logout and Application.Exit. The scanner and timer
+        /// Runs on every close path, including logout and Escape. The scanner and timer
         /// stop first, so no scan or backup tick fires mid-close. A local backup failure is
         /// reported but does not cancel the close. The cloud package is queued afterwards with the
         /// premium licence id.
@@ -2286,10 +2286,11 @@ namespace JalnoBex.Infrastructure.UI
             if (e.KeyCode == Keys.Escape)
             {
                 // Escape asks before ending the whole application; SessionEnded stays false on
-                // this path.
+                // this path, so closing this window, as Salir does, lets StartupForm end the
+                // program (Application.Exit from inside this dialog's loop leaves Mono running).
                 if (MessageBox.Show("¿Seguro que deseas cerrar Posly?", "Salir del Sistema", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
                 {
-                    System.Windows.Forms.Application.Exit();
+                    Close();
                 }
                 e.Handled = true;
             }
