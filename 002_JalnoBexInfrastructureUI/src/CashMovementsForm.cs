@@ -38,7 +38,7 @@ internal sealed class CashMovementsForm : Form
     private void InitializeComponent()
     {
         Text = "Movimientos de caja - Posly";
-        Size = new Size(640, 620);
+        Size = new Size(640, 680);
         FormBorderStyle = FormBorderStyle.FixedDialog;
         MaximizeBox = false;
         MinimizeBox = false;
@@ -56,8 +56,8 @@ internal sealed class CashMovementsForm : Form
         };
         layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 40));
         layout.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
-        layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 74));
-        layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 130));
+        layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 96));
+        layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 120));
         layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 30));
 
         var dateRow = new FlowLayoutPanel { Dock = DockStyle.Fill, BackColor = UiTheme.PanelBg };
@@ -80,7 +80,8 @@ internal sealed class CashMovementsForm : Form
             SelectionMode = DataGridViewSelectionMode.FullRowSelect,
             AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill,
             BackgroundColor = Color.White,
-            Font = UiTheme.Ui
+            Font = UiTheme.Ui,
+            ForeColor = UiTheme.Text
         };
         dgvMovements.Columns.Add("Time", "Hora");
         dgvMovements.Columns.Add("Kind", "Tipo");
@@ -94,7 +95,7 @@ internal sealed class CashMovementsForm : Form
         listSection.Controls.Add(dgvMovements);
 
         var totalsSection = UiHelp.CreateGroupBox("Totales del día");
-        var totals = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 2, Padding = new Padding(8, 2, 8, 0), BackColor = UiTheme.PanelBg };
+        var totals = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 2, Padding = new Padding(8, 16, 8, 4), BackColor = UiTheme.PanelBg };
         totals.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
         totals.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
         lblEntries = AmountLabel();
@@ -123,11 +124,14 @@ internal sealed class CashMovementsForm : Form
             "• Entrada: efectivo que se agrega al cajón (p. ej. más cambio).\n"
             + "• Salida: efectivo que se retira (p. ej. pago a proveedor).\n"
             + "• No se puede registrar en un día con Corte Z.");
-        var t = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 4, RowCount = 2, Padding = new Padding(8, 16, 8, 4), BackColor = UiTheme.PanelBg };
+        // Inner controls take the plain font and colour, not the group title's.
+        var t = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 4, RowCount = 2, Padding = new Padding(8, 16, 8, 4), BackColor = UiTheme.PanelBg, Font = UiTheme.Ui, ForeColor = UiTheme.Text };
         t.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 90));
-        t.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 90));
-        t.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
         t.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 120));
+        t.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+        t.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 110));
+        t.RowStyles.Add(new RowStyle(SizeType.Absolute, 22));
+        t.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
         rbEntry = new RadioButton { Text = "Entrada", Checked = true, Dock = DockStyle.Fill };
         rbExit = new RadioButton { Text = "Salida", Dock = DockStyle.Fill };
         numAmount = new NumericUpDown
@@ -136,18 +140,17 @@ internal sealed class CashMovementsForm : Form
             Minimum = 0.01m,
             Maximum = 9_999_999.99m,
             ThousandsSeparator = true,
-            Dock = DockStyle.Fill,
-            TextAlign = HorizontalAlignment.Right
+            Dock = DockStyle.Fill
         };
         txtConcept = new TextBox { Dock = DockStyle.Fill, MaxLength = 120 };
         btnRegister = new Button { Text = "Registrar", Dock = DockStyle.Fill, Font = UiTheme.UiBold };
         btnRegister.Click += BtnRegister_Click;
 
         t.Controls.Add(rbEntry, 0, 0);
-        t.Controls.Add(rbExit, 1, 0);
-        t.Controls.Add(new Label { Text = "Monto", Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleRight }, 0, 1);
+        t.Controls.Add(rbExit, 0, 1);
+        t.Controls.Add(new Label { Text = "Monto", Dock = DockStyle.Fill, TextAlign = ContentAlignment.BottomLeft }, 1, 0);
         t.Controls.Add(numAmount, 1, 1);
-        t.Controls.Add(new Label { Text = "Concepto", Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft }, 2, 0);
+        t.Controls.Add(new Label { Text = "Concepto", Dock = DockStyle.Fill, TextAlign = ContentAlignment.BottomLeft }, 2, 0);
         t.Controls.Add(txtConcept, 2, 1);
         t.Controls.Add(btnRegister, 3, 1);
         _registerSection.Controls.Add(t);
@@ -158,7 +161,7 @@ internal sealed class CashMovementsForm : Form
     private void LoadDay()
     {
         dgvMovements.Rows.Clear();
-        foreach (var movement in _getMovements.Execute(dtpDate.Value).OrderBy(m => m.CreatedAt))
+        foreach (var movement in _getMovements.Execute(dtpDate.Value))
         {
             var entry = movement.Kind == CashMovementKind.Entrada;
             int index = dgvMovements.Rows.Add(

@@ -901,6 +901,8 @@ namespace JalnoBex.Infrastructure.UI
                 DefaultCellStyle = new DataGridViewCellStyle
                 {
                     Font = UiTheme.Ui,
+                    ForeColor = UiTheme.Text,
+                    BackColor = Color.White,
                     SelectionBackColor = Color.FromArgb(51, 153, 255),
                     SelectionForeColor = Color.White
                 },
@@ -1982,6 +1984,7 @@ namespace JalnoBex.Infrastructure.UI
                         items, paymentMethod, cardReference, received, cardAmount,
                         checkoutForm.DiscountAmount);
                     PrintSaleTicket(sale);
+                    txtBuscador.Clear();
 
                     // Cash and mixed payments report the change computed by the sale; every other
                     // method gets a plain card message.
@@ -1991,7 +1994,6 @@ namespace JalnoBex.Infrastructure.UI
                         SetStatus("Venta cobrada con tarjeta");
 
                     ClearActiveCartSession();
-                    txtBuscador.Clear();
                     ProductImages.ClearRows(dgvSearch);
                     RefreshStockAlerts();
                     txtBuscador.Focus();

@@ -63,7 +63,6 @@ internal sealed class OpeningCashPromptForm : Form
             Minimum = 0,
             ThousandsSeparator = true,
             Dock = DockStyle.Top,
-            TextAlign = HorizontalAlignment.Right,
             Font = UiTheme.Search
         };
         layout.Controls.Add(numOpening, 0, 1);

@@ -20,7 +20,7 @@ internal sealed class ReturnSaleForm : Form
     private DataGridView dgvLines = null!;
     private CheckBox chkRestoreStock = null!;
     private Label lblRefund = null!;
-    /// <summary>Set while the form itself rewrites a cell, so the change handler does not recurse.</summary>
+    /// <summary>Set while the form itself fills or rewrites cells, so the change handler stays out.</summary>
     private bool _normalizing;
 
     public ReturnSaleForm(ProcessSaleReturnUseCase processReturn, IProductRepository products, Guid saleId, string shortCode)
@@ -59,6 +59,8 @@ internal sealed class ReturnSaleForm : Form
             SelectionMode = DataGridViewSelectionMode.CellSelect,
             AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill,
             BackgroundColor = Color.White,
+            Font = UiTheme.Ui,
+            ForeColor = UiTheme.Text,
             EditMode = DataGridViewEditMode.EditOnEnter
         };
         dgvLines.Columns.Add("ProductId", "Id");
@@ -114,6 +116,8 @@ internal sealed class ReturnSaleForm : Form
     private void LoadLines()
     {
         var returned = _products.GetSaleReturnTotals(_saleId);
+        // Adding a row raises CellValueChanged here, before the row has its Tag.
+        _normalizing = true;
         foreach (var group in _products.GetSaleDetails(_saleId).GroupBy(item => item.ProductId))
         {
             var first = group.First();
@@ -131,6 +135,7 @@ internal sealed class ReturnSaleForm : Form
                 row.DefaultCellStyle.ForeColor = Color.Gray;
             }
         }
+        _normalizing = false;
     }
 
     /// <summary>
