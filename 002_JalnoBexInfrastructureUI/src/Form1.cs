@@ -902,6 +902,7 @@ namespace JalnoBex.Infrastructure.UI
                 {
                     Font = UiTheme.Ui,
                     ForeColor = UiTheme.Text,
+                    BackColor = Color.White,
                     SelectionBackColor = Color.FromArgb(51, 153, 255),
                     SelectionForeColor = Color.White
                 },
@@ -1983,6 +1984,7 @@ namespace JalnoBex.Infrastructure.UI
                         items, paymentMethod, cardReference, received, cardAmount,
                         checkoutForm.DiscountAmount);
                     PrintSaleTicket(sale);
+                    txtBuscador.Clear();
 
                     // Cash and mixed payments report the change computed by the sale; every other
                     // method gets a plain card message.
@@ -1992,7 +1994,6 @@ namespace JalnoBex.Infrastructure.UI
                         SetStatus("Venta cobrada con tarjeta");
 
                     ClearActiveCartSession();
-                    txtBuscador.Clear();
                     ProductImages.ClearRows(dgvSearch);
                     RefreshStockAlerts();
                     txtBuscador.Focus();
