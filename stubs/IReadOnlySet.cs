@@ -7,5 +7,4 @@ public interface IReadOnlySet<T> : IReadOnlyCollection<T>
     bool Contains(T item);
 }
 
-public sealed class ReadOnlySet<T>(IEnumerable<T> items, IEqualityComparer<T>? comparer = null)
-    : HashSet<T>(items, comparer ?? EqualityComparer<T>.Default), IReadOnlySet<T>;
+public sealed class ReadOnlySet<T>(IEnumerable<T> items) : HashSet<T>(items), IReadOnlySet<T>;
