@@ -4,18 +4,14 @@ namespace System.Windows.Forms;
 
 public static class TextBoxPlaceholder
 {
-    private const string HintName = "PlaceholderText";
-
     extension(TextBox box)
     {
         public string PlaceholderText
         {
-            get => box.Controls.OfType<Label>().FirstOrDefault(l => l.Name == HintName)?.Text ?? string.Empty;
             set
             {
                 var hint = new Label
                 {
-                    Name = HintName,
                     Text = value,
                     AutoSize = false,
                     Dock = DockStyle.Fill,
