@@ -17,6 +17,7 @@ internal sealed class ReprintTicketForm : Form
     private readonly IAppSettingsStore _settings;
     private TextBox txtPreview = null!;
     private Label lblStatus = null!;
+    private static readonly Font PreviewFont = new(FontFamily.GenericMonospace, 9f);
 
     public ReprintTicketForm(Sale sale, IAppSettingsStore settings)
     {
@@ -46,7 +47,7 @@ internal sealed class ReprintTicketForm : Form
             ScrollBars = ScrollBars.Vertical,
             WordWrap = false,
             BackColor = Color.White,
-            Font = new Font(FontFamily.GenericMonospace, 9f)
+            Font = PreviewFont
         };
         var host = new Panel { Dock = DockStyle.Fill, Padding = new Padding(10, 10, 10, 4) };
         host.Controls.Add(txtPreview);
