@@ -1,5 +1,7 @@
 // Test helper: points the program's data folder (LocalApplicationData, read through XDG_DATA_HOME under
-// Mono) at a new empty folder, so each test starts on a clean install.
+// Mono) at a new empty folder, so each test starts on a clean install. Mono's file dialogs open on the
+// desktop folder, refuse a missing one and can deadlock on Open while they draw thumbnails of the
+// pictures in it, so XDG_DESKTOP_DIR points at an empty folder of its own.
 // The tests name Windows Forms' own NumericUpDown; the program's windows use their Mono stand-in, a subclass.
 global using NumericUpDown = System.Windows.Forms.NumericUpDown;
 using JalnoBex.Infrastructure.Persistence;
@@ -18,6 +20,7 @@ public sealed class TestData : IDisposable
         Folder = Path.Combine(Path.GetTempPath(), "jalnobex-test-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Folder);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Folder);
+        Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "jalnobex-test-desktop")).FullName);
     }
 
     public string Folder { get; }
