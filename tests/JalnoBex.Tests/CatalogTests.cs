@@ -60,11 +60,11 @@ public class CatalogTests
             .OnBox("OK", "registrado")
             .Run(() => Menu(form, "Registrar producto..."));
 
+        var product = Repo().GetByBarcode("7509999000011");
+        Assert.Equal(new byte[] { 0xFF, 0xD8 }, product.Image!.Take(2));
         var grid = Search(form, "Taladro");
         Assert.Equal(1, grid.Rows.Count);
         Assert.NotSame(ProductImages.Placeholder, grid.Rows[0].Cells[0].Value);
-        var product = Repo().GetByBarcode("7509999000011");
-        Assert.Equal(new byte[] { 0xFF, 0xD8 }, product.Image!.Take(2));
         var load = Assert.Single(new GetStockMovementsUseCase(Repo()).Execute(product.Id));
         Assert.Equal((StockMovementKind.CargaInicial, 0m, 4m, 4m), (load.Kind, load.QuantityBefore, load.QuantityDelta, load.QuantityAfter));
     }
@@ -451,13 +451,20 @@ public class CatalogTests
 
         public T Run<T>(Func<T> start)
         {
-            Form? last = null;
+            Form? last = null, pending = null;
             var waiting = DateTime.Now;
             using var timer = new System.Windows.Forms.Timer { Interval = 50 };
             timer.Tick += (_, _) =>
             {
                 var top = System.Windows.Forms.Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible && f.Modal);
                 if (top is null || top == last) return;
+                // A window is answered only once it is still on top a tick later, so a dialog that has
+                // just closed has handed its result back before its owner is answered.
+                if (top != pending)
+                {
+                    pending = top;
+                    return;
+                }
                 if (_steps.Count > 0 && _steps.Peek().Match(top))
                 {
                     var act = _steps.Dequeue().Act;
