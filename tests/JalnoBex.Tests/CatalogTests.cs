@@ -55,7 +55,7 @@ public class CatalogTests
                 F<NumericUpDown>(f, "numStock").Value = 4m;
                 Press(f, "Elegir");
             })
-            .On<Form>(f => PickFile(f, photo))
+            .On<Form>(f => Drive.PickFile(f, photo))
             .On<AddProductForm>(f => Press(f, "Guardar Producto"))
             .OnBox("OK", "registrado")
             .Run(() => Menu(form, "Registrar producto..."));
@@ -202,7 +202,7 @@ public class CatalogTests
                 colours.AddRange(F<DataGridView>(f, "dgv").Rows.Cast<DataGridViewRow>().Select(r => r.DefaultCellStyle.BackColor));
                 Press(f, "Exportar Excel");
             })
-            .On<Form>(f => PickFile(f, file))
+            .On<Form>(f => Drive.PickFile(f, file))
             .OnBox("OK", "exportado correctamente")
             .On<InventoryForm>(f => Press(f, "Cerrar"))
             .Run(() => Menu(form, "Inventario (F8)..."));
@@ -224,12 +224,12 @@ public class CatalogTests
         var good = Csv(data, "good.csv", "7501,Cinta,8.50,15,20,Pieza,5,30", "7502,Clavos,22,30,1.5,Kilogramo,2,5");
         using var form = OpenCounter("--no-seed");
 
-        var dialogs = new Dialogs().On<Form>(f => PickFile(f, bad)).OnBox("OK", "línea 3");
+        var dialogs = new Dialogs().On<Form>(f => Drive.PickFile(f, bad)).OnBox("OK", "línea 3");
         dialogs.Run(() => Menu(form, "Importar productos (CSV)..."));
         Assert.Contains("No se importó ningún producto", dialogs.Seen[1]);
         Assert.Equal(0, Repo().GetTotalCount());
 
-        new Dialogs().On<Form>(f => PickFile(f, good)).OnBox("OK", "2 productos")
+        new Dialogs().On<Form>(f => Drive.PickFile(f, good)).OnBox("OK", "2 productos")
             .Run(() => Menu(form, "Importar productos (CSV)..."));
         var loads = Repo().GetStockMovements(null, null, null, StockMovementKind.CargaInicial);
         Assert.Equal(new[] { ("7501", 20m, "Importación CSV"), ("7502", 1.5m, "Importación CSV") },
@@ -254,7 +254,7 @@ public class CatalogTests
                 summary = F<Label>(f, "lblSummary").Text;
                 Press(f, "Exportar CSV");
             })
-            .On<Form>(f => PickFile(f, file))
+            .On<Form>(f => Drive.PickFile(f, file))
             .OnBox("OK", "CSV exportado")
             .On<PurchaseSuggestionForm>(f => Press(f, "Cerrar"))
             .Run(() => Menu(form, "Sugerido de compra..."));
@@ -410,13 +410,6 @@ public class CatalogTests
     }
 
     private static void Press(Control root, string text) => All(root).OfType<Button>().First(b => b.Text.Trim() == text).PerformClick();
-
-    /// <summary>Types a path into Mono's file dialog and confirms it.</summary>
-    private static void PickFile(Form dialog, string path)
-    {
-        All(dialog).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
-        All(dialog).OfType<Button>().First(b => b.Text is "Open" or "Save").PerformClick();
-    }
 
     private static IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(c => All(c).Prepend(c));
 

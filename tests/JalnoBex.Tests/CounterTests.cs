@@ -276,6 +276,13 @@ internal static class Drive
 
     private static IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(c => All(c).Prepend(c));
 
+    /// <summary>Types a path into Mono's file dialog and confirms it.</summary>
+    public static void PickFile(Form dialog, string path)
+    {
+        All(dialog).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
+        All(dialog).OfType<Button>().First(b => b.Text is "Open" or "Save").PerformClick();
+    }
+
     public static void Pump(int milliseconds)
     {
         var end = DateTime.Now.AddMilliseconds(milliseconds);

@@ -333,8 +333,7 @@ public class ReportsTests
             var dialog = System.Windows.Forms.Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.Modal);
             if (dialog is null) return;
             timer.Stop();
-            Find<ComboBox>(dialog, c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
-            Find<Button>(dialog, c => c.Text == "Save").PerformClick();
+            Drive.PickFile(dialog, path);
         };
         timer.Start();
         export.PerformClick();

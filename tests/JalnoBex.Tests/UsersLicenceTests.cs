@@ -50,9 +50,9 @@ public class UsersLicenceTests
                 }
                 else if (type.Name == "DialogForm" && File != null)
                 {
-                    All(form).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = File;
+                    var file = File;
                     File = null;
-                    All(form).OfType<Button>().First(b => b.Text == "Open").PerformClick();
+                    Drive.PickFile(form, file);
                 }
                 else if (form is LicenseForm or StartupForm)
                     Other?.Invoke(form);
