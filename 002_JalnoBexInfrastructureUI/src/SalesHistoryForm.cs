@@ -193,6 +193,9 @@ public class SalesHistoryForm : Form
             periodRevenue += s.Total;
         }
 
+        // Mono raises SelectionChanged while the first row is added, before its cells hold values,
+        // so the current row's detail is loaded once the list is filled.
+        DgvSales_SelectionChanged(dgvSales, EventArgs.Empty);
         lblRevenue.Text = $"   Ingresos Totales en Rango Seleccionado: ${periodRevenue:N2}";
     }
 

@@ -160,6 +160,29 @@ public class CashDayTests
     }
 
     [Fact]
+    public void A_search_that_leaves_one_ticket_in_the_history_the_toolbar_opens_shows_its_lines_and_allows_its_return()
+    {
+        using var shop = new Shop();
+        shop.Add("7501000000011", "Martillo", 100m, 10m);
+        shop.Add("7501000000028", "Pinzas", 80m, 10m);
+        Sell(shop, "7501000000011", 1m);
+        var sale = Sell(shop, "7501000000028", 2m);
+        using var counter = shop.OpenCounter();
+
+        (object?, bool) seen = default;
+        using (new Dialogs(f =>
+               {
+                   Drive.Field<TextBox>(f, "txtSearchId").Text = Short(sale);
+                   var lines = Drive.Field<DataGridView>(f, "dgvDetails").Rows.Cast<DataGridViewRow>();
+                   seen = (lines.SingleOrDefault()?.Cells["Name"].Value, Drive.Field<Button>(f, "btnReturn").Enabled);
+                   f.Close();
+               }))
+            Drive.Field<ToolStripButton>(counter.Main, "btnViewSales").PerformClick();
+
+        Assert.Equal(("Pinzas", true), seen);
+    }
+
+    [Fact]
     public void A_ticket_is_returned_in_parts_restoring_stock_when_chosen_with_a_cash_withdrawal_each_time()
     {
         using var shop = new Shop();
