@@ -158,7 +158,7 @@ internal sealed class UserEditorForm : Form
 
             var note = new Label
             {
-                Text = "El administrador conserva todos los permisos. La contraseña Admin123! se restaura al iniciar.",
+                Text = "El administrador conserva todos los permisos. Su contraseña se restaura al iniciar.",
                 Dock = DockStyle.Fill,
                 AutoSize = false,
                 Height = 36,

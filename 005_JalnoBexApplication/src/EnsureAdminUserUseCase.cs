@@ -10,7 +10,10 @@ public class EnsureAdminUserUseCase
 
     public void Execute()
     {
-        const string defaultPassword = "Admin123!";
+        // The JALNOBEX_ADMIN_PASSWORD setting gives the administrator's password; unset, it is Admin123!.
+        var defaultPassword = Environment.GetEnvironmentVariable("JALNOBEX_ADMIN_PASSWORD") is { Length: > 0 } configured
+            ? configured
+            : User.AdminPassword;
         var (hash, salt) = PasswordHasher.Hash(defaultPassword);
         var existing = _users.GetByUsername("admin") ?? _users.GetById(User.AdminId);
         if (existing == null)

@@ -295,6 +295,13 @@ public class PersistenceLicensingTests
         Assert.Equal("FS000003", users.NextEmployeeNumber());
         new EnsureAdminUserUseCase(users).Execute();
         Assert.Equal(2, users.List().Count);
+
+        // A shop that sets its own administrator password gets it at each start in place of the built-in one.
+        Environment.SetEnvironmentVariable("JALNOBEX_ADMIN_PASSWORD", "Tienda#2026");
+        try { new EnsureAdminUserUseCase(users).Execute(); }
+        finally { Environment.SetEnvironmentVariable("JALNOBEX_ADMIN_PASSWORD", null); }
+        Assert.Equal(User.AdminId, auth.ExecuteCredentials("admin", "Tienda#2026").Id);
+        Assert.Throws<InvalidOperationException>(() => auth.ExecuteCredentials("admin", User.AdminPassword));
     }
 
     [Fact]
