@@ -1,9 +1,9 @@
 /*
  * Represents a completed sale and validates how it was paid. SaleItem keeps the quantity, price
  * and cost captured for each line. Sale sums the lines into Subtotal, then subtracts a single
- * sale-wide discount to get Total. The constructor checks items, payment method and discount, then
- * takes one of three branches, cash, card or mixed. Each branch sets CardAmount and AmountReceived
- * so that CashAmount and Change can be derived on read.
+ * sale-wide discount to get Total, rounded to cents as it is paid. The constructor checks items,
+ * payment method and discount, then takes one of three branches, cash, card or mixed. Each branch
+ * sets CardAmount and AmountReceived so that CashAmount and Change can be derived on read.
  */
 namespace JalnoBex.Domain;
 
@@ -19,8 +19,8 @@ public class SaleItem
 
     public decimal PriceSold => UnitPrice; // Alias para UI
     /// <summary>
-    /// Not rounded here. Sale rounds only the discount and payment amounts, never individual line
-    /// totals.
+    /// Not rounded here. Sale rounds only the discount, the total and payment amounts, never
+    /// individual line totals.
     /// </summary>
     public decimal Subtotal => Quantity * UnitPrice;
 
@@ -58,7 +58,10 @@ public class Sale
     /// (no por artículo).
     /// </summary>
     public decimal DiscountAmount { get; private set; }
-    public decimal Total => Subtotal - DiscountAmount;
+    /// <summary>
+    /// Rounded to cents, as the payment amounts are: 0.333 kg at 25.50 gives 8.49.
+    /// </summary>
+    public decimal Total => Decimal.Round(Subtotal - DiscountAmount, 2, MidpointRounding.AwayFromZero);
 
     public string PaymentMethod { get; private set; }
     public string CardReference { get; private set; }

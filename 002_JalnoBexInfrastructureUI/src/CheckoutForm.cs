@@ -87,6 +87,8 @@ public class CheckoutForm : Form
     /// </summary>
     public CheckoutForm(decimal totalAmount)
     {
+        // Charged in cents, as Sale rounds its total: a weighed line of 8.4915 is paid with 8.49.
+        totalAmount = decimal.Round(totalAmount, 2, MidpointRounding.AwayFromZero);
         _subtotal = totalAmount;
         _totalAmount = totalAmount;
         AmountReceived = totalAmount;

@@ -130,6 +130,39 @@ public class CounterTests
     }
 
     [Fact]
+    public void A_weighed_line_past_the_cents_is_charged_by_card_and_in_exact_cash_at_its_total_in_cents()
+    {
+        using var shop = new Shop();
+        shop.Add("7501000000035", "Queso a granel", 25.50m, 10m, UnitOfMeasure.Kilogramo);
+        using var counter = shop.OpenCounter();
+        var payments = new Action<Form>[]
+        {
+            f =>
+            {
+                Drive.Field<RadioButton>(f, "rbCard").Checked = true;
+                Drive.Field<TextBox>(f, "txtCardRef").Text = "4321";
+            },
+            f => { }, // the received box already holds the total
+        };
+
+        foreach (var pay in payments)
+        {
+            using (new Dialogs(f =>
+                   {
+                       Drive.Field<NumericUpDown>(f, "_numQty").Value = 0.333m;
+                       f.DialogResult = DialogResult.OK;
+                   }))
+                counter.Scan("7501000000035");
+            using (new Dialogs(f => { pay(f); Drive.Field<Button>(f, "btnConfirm").PerformClick(); }, Dialogs.Ok))
+                Drive.Key(counter.Main, Keys.F5);
+        }
+
+        Assert.Empty(counter.CartLines());
+        var sales = shop.Repo.GetSalesHistory().OrderBy(s => s.PaymentMethod).ToList();
+        Assert.Equal([("EFECTIVO", 8.49m, 0m), ("TARJETA", 8.49m, 0m)], sales.Select(s => (s.PaymentMethod, s.Total, s.Change)));
+    }
+
+    [Fact]
     public void Checkout_refuses_short_cash_a_card_without_reference_and_a_discount_not_below_the_subtotal()
     {
         using var data = new TestData();
