@@ -281,8 +281,11 @@ public class AddProductForm : Form
             // Decimals are applied before the stock values are written, so fractional quantities
             // such as 2.5 show their decimals instead of a rounded display.
             ApplyStockDecimalsForSelectedUnit();
-            // NumericUpDown throws when Value exceeds Maximum, so large stored quantities are
-            // capped; for example, a stock of 1500000 shows as 999999.
+            // NumericUpDown throws when Value exceeds Maximum, so a larger stored quantity first
+            // raises its field's Maximum; a stock of 1500000 then shows and saves unchanged.
+            numStock.Maximum = Math.Max(numStock.Maximum, _productToEdit.Stock);
+            numMinStock.Maximum = Math.Max(numMinStock.Maximum, _productToEdit.MinStock);
+            numDesiredStock.Maximum = Math.Max(numDesiredStock.Maximum, _productToEdit.DesiredStock);
             numStock.Value = Math.Min(numStock.Maximum, _productToEdit.Stock);
             numMinStock.Value = Math.Min(numMinStock.Maximum, _productToEdit.MinStock);
             numDesiredStock.Value = Math.Min(numDesiredStock.Maximum, _productToEdit.DesiredStock);

@@ -983,6 +983,7 @@ namespace JalnoBex.Infrastructure.UI
                 _productRepository,
                 _appSettings,
                 new ProcessSaleReturnUseCase(_productRepository));
+            form.Owner = this;
             form.ShowDialog();
         }
 
@@ -1010,6 +1011,7 @@ namespace JalnoBex.Infrastructure.UI
         {
             if (!Allow(UserPermission.Reports)) return;
             using var form = new GrossProfitReportForm(_getGrossProfitSummaryUseCase);
+            form.Owner = this;
             form.ShowDialog();
         }
 
@@ -1027,6 +1029,7 @@ namespace JalnoBex.Infrastructure.UI
                 mode,
                 _cloudBackup,
                 _subscriptionService.PremiumLicenseId);
+            form.Owner = this;
             form.ShowDialog();
         }
 
@@ -1034,6 +1037,7 @@ namespace JalnoBex.Infrastructure.UI
         {
             if (!Allow(UserPermission.Cash)) return;
             using var form = new CashMovementsForm(_getCashMovementsUseCase, _registerCashMovementUseCase, _getDailyCashSummaryUseCase);
+            form.Owner = this;
             form.ShowDialog();
         }
 
@@ -1963,6 +1967,8 @@ namespace JalnoBex.Infrastructure.UI
                 RefreshActiveCartPrices();
 
                 using var checkoutForm = new CheckoutForm(_saleTotal);
+                // Owned by this window, as every dialog opened here, so OnSerialBarcode ignores scans meanwhile.
+                checkoutForm.Owner = this;
                 if (checkoutForm.ShowDialog() == DialogResult.OK)
                 {
                     string paymentMethod = checkoutForm.SelectedPaymentMethod;
@@ -2014,6 +2020,7 @@ namespace JalnoBex.Infrastructure.UI
             if (!Allow(UserPermission.Products))
                 return;
             using var form = new AddProductForm(_addProductUseCase);
+            form.Owner = this;
             if (form.ShowDialog() == DialogResult.OK)
             {
                 txtBuscador.Clear();
@@ -2403,6 +2410,7 @@ namespace JalnoBex.Infrastructure.UI
                 if (product != null)
                 {
                     using var form = new AddProductForm(_updateProductUseCase, product); // Reutilizamos el formulario en modo edición
+                    form.Owner = this;
                     if (form.ShowDialog() == DialogResult.OK)
                     {
                         TxtBuscador_TextChanged(this, EventArgs.Empty); // Refrescar la grilla de búsqueda
@@ -2521,6 +2529,7 @@ namespace JalnoBex.Infrastructure.UI
                 if (product != null)
                 {
                     using var form = new AdjustStockForm(_adjustStockUseCase, product);
+                    form.Owner = this;
                     if (form.ShowDialog() == DialogResult.OK)
                     {
                         TxtBuscador_TextChanged(this, EventArgs.Empty);

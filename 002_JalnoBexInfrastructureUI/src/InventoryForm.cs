@@ -309,7 +309,7 @@ public class InventoryForm : Form
         };
         // The primary button gets a light blue tint; the others keep the system colour.
         b.BackColor = primary ? Color.FromArgb(220, 235, 255) : SystemColors.Control;
-        b.FlatStyle = FlatStyle.System;
+        b.FlatStyle = FlatStyle.Standard;
         return b;
     }
 

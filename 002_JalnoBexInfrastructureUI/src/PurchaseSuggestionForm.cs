@@ -206,7 +206,7 @@ public class PurchaseSuggestionForm : Form
             MinimumSize = new System.Drawing.Size(120, 32),
             Margin      = new Padding(6, 0, 0, 0),
             BackColor   = primary ? Color.FromArgb(220, 235, 255) : SystemColors.Control,
-            FlatStyle   = FlatStyle.System
+            FlatStyle   = FlatStyle.Standard
         };
         return btn;
     }
@@ -456,7 +456,7 @@ internal sealed class ReorderSuggestionPrintDocument : PrintDocument
         {
             // The first three columns (code, name, unit) are left-aligned and the quantities
             // right-aligned, as in the grid.
-            var format = i < 3
+            using var format = i < 3
                 ? new StringFormat { Alignment = StringAlignment.Near, LineAlignment = StringAlignment.Center }
                 : new StringFormat { Alignment = StringAlignment.Far, LineAlignment = StringAlignment.Center };
             // Each cell's text box is inset 4 units on both sides of its column.
@@ -509,7 +509,7 @@ internal sealed class ReorderSuggestionPrintDocument : PrintDocument
         {
             // EllipsisCharacter cuts text that does not fit the cell and ends it with an ellipsis
             // instead of overflowing into the next column.
-            var format = i < 3
+            using var format = i < 3
                 ? new StringFormat { Alignment = StringAlignment.Near, LineAlignment = StringAlignment.Center, Trimming = StringTrimming.EllipsisCharacter }
                 : new StringFormat { Alignment = StringAlignment.Far, LineAlignment = StringAlignment.Center, Trimming = StringTrimming.EllipsisCharacter };
             var rect = new RectangleF(x + 4f, y, widths[i] - 8f, rowHeight);

@@ -196,11 +196,13 @@ internal static class ReportCharts
     private static void ApplyCategoryTicks(ScottPlot.Plot plot, string[] labels)
     {
         // Category labels sit on manual ticks at 0..n-1; more than six labels are rotated 35 degrees
-        // to stay legible.
+        // to stay legible, each ending at its tick and running down to the left below the axis.
         var ticks = labels.Select((label, index) => new ScottPlot.Tick(index, Trim(label))).ToArray();
         plot.Axes.Bottom.TickGenerator = new ScottPlot.TickGenerators.NumericManual(ticks);
-        plot.Axes.Bottom.TickLabelStyle.Rotation = labels.Length > 6 ? 35 : 0;
+        plot.Axes.Bottom.TickLabelStyle.Rotation = labels.Length > 6 ? -35 : 0;
         plot.Axes.Bottom.TickLabelStyle.Alignment = ScottPlot.Alignment.MiddleRight;
+        // ScottPlot sizes the axis panel for unrotated labels, so rotated ones get room for 22 characters.
+        if (labels.Length > 6) plot.Axes.Bottom.MinimumSize = 110;
         // The arguments are left, right, bottom and top margin fractions. The bottom margin grows
         // to 0.25 when labels are rotated.
         plot.Axes.Margins(0.05, 0.05, labels.Length > 6 ? 0.25 : 0.08, 0.15);

@@ -77,8 +77,14 @@ internal sealed class StartupForm : Form
         if (_started)
             return;
         _started = true;
-        // Not awaited, so OnShown returns at once and the window paints while startup runs.
-        _ = StartAsync();
+        // Not awaited, so OnShown returns at once and the window paints while startup runs. A failure
+        // anywhere in it shows the window again with the error colour and message, so Escape closes it.
+        StartAsync().ContinueWith(task =>
+        {
+            _status.ForeColor = Color.FromArgb(255, 180, 160);
+            SetStatus("No se pudo iniciar Posly. " + task.Exception!.GetBaseException().Message);
+            Show();
+        }, CancellationToken.None, TaskContinuationOptions.OnlyOnFaulted, TaskScheduler.FromCurrentSynchronizationContext());
     }
 
     private async Task StartAsync()

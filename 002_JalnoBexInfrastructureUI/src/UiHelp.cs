@@ -134,6 +134,7 @@ internal static class UiHelp
         btn.FlatAppearance.MouseOverBackColor = Color.FromArgb(200, 220, 250);
         var tip = new ToolTip { InitialDelay = 400, ReshowDelay = 100, AutoPopDelay = 5000 };
         tip.SetToolTip(btn, "Ayuda de esta sección");
+        btn.Disposed += (_, _) => tip.Dispose();
         btn.Click += (_, _) => Show(title, helpText);
         return btn;
     }

@@ -91,6 +91,7 @@ internal sealed class UserEditorForm : Form
         // Keeps the hire picker usable only while its checkbox is ticked; SaveUser ignores the
         // picker value when unticked.
         _hasHire.CheckedChanged += (_, _) => _hire.Enabled = _hasHire.Checked;
+        _hire.Enabled = _hasHire.Checked;
 
         // A fixed 140-pixel label column, with the editors filling the remaining width.
         var grid = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, Padding = new(12), AutoScroll = true };

@@ -163,6 +163,29 @@ public class CounterTests
     }
 
     [Fact]
+    public void A_serial_scan_while_the_payment_window_is_open_stays_out_of_the_cart_and_the_sale()
+    {
+        using var shop = new Shop();
+        shop.Add("7501000000011", "Martillo", 100m, 10m);
+        shop.Add("7501000000028", "Pinzas", 80m, 10m);
+        using var counter = shop.OpenCounter();
+        var serial = typeof(Form1).GetMethod("OnSerialBarcode", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        counter.Scan("7501000000011");
+
+        using (new Dialogs(f =>
+               {
+                   serial.Invoke(counter.Main, [null, "7501000000028"]);
+                   Drive.Field<Button>(f, "btnConfirm").PerformClick();
+               }, Dialogs.Ok))
+            Drive.Key(counter.Main, Keys.F5);
+
+        Assert.Equal(100m, Assert.Single(shop.Repo.GetSalesHistory()).Total);
+        Assert.Equal(10m, shop.Repo.GetByBarcode("7501000000028").Stock);
+        serial.Invoke(counter.Main, [null, "7501000000028"]);
+        Assert.Equal([("7501000000028", "1")], counter.CartLines());
+    }
+
+    [Fact]
     public void Checkout_refuses_short_cash_a_card_without_reference_and_a_discount_not_below_the_subtotal()
     {
         using var data = new TestData();

@@ -180,6 +180,15 @@ public class ReportsTests
         Assert.NotEqual(retail, Charts(form)[1]);
         Named<CheckBox>(form, "chk_status").Checked = false;
         Assert.Single(Charts(form));
+
+        // Past six products the names are rotated, and drawn in full below the plot rather than over it.
+        var eight = new InventoryReport { Lines = Enumerable.Range(1, 8).Select(i => new InventoryReportLine { Name = "Producto número " + i, CostValue = i }).ToList() };
+        var top = ReportCharts.Inventory(eight, InventoryValueMetric.Cost, 8, new ReadOnlySet<string>(["top"])).Single();
+        using var image = new Bitmap(new MemoryStream(ReportCharts.Png(top)));
+        var below = (int)top.RenderManager.LastRender.DataRect.Bottom + 8;
+        var textRows = Enumerable.Range(below, image.Height - below)
+            .Count(y => Enumerable.Range(0, image.Width).Any(x => image.GetPixel(x, y).GetBrightness() < 0.5f));
+        Assert.True(textRows > 50, $"{textRows} rows of names below the plot");
     }
 
     [Fact]

@@ -31,4 +31,38 @@ public class StartupTests
         Assert.All(items, item => Assert.True(item.Available, item.Text));
         Assert.StartsWith("Posly - Punto de Venta", main.Text);
     }
+
+    [Fact]
+    public void A_failure_once_the_start_window_is_hidden_shows_it_again_with_the_message_and_Escape_closes_it()
+    {
+        using var data = new TestData();
+        var db = data.NewContext();
+        new SqliteProductRepository(db).Save(new Product(Guid.NewGuid(), "7501000000011", "Martillo", 50m, 100m, 5m));
+        // A row the catalogue refuses, so building the main window after the login fails.
+        using (var connection = db.CreateConnection())
+        {
+            connection.Open();
+            using var command = connection.CreateCommand();
+            command.CommandText = "UPDATE Products SET Stock = -1;";
+            command.ExecuteNonQuery();
+        }
+
+        using var splash = new StartupForm(["--no-seed"]);
+        var status = Drive.Field<Label>(splash, "_status");
+        using (new Dialogs(login =>
+               {
+                   Drive.Field<TabControl>(login, "_tabs").SelectedIndex = 1;
+                   Drive.Field<TextBox>(login, "_username").Text = "admin";
+                   Drive.Field<TextBox>(login, "_password").Text = User.AdminPassword;
+                   Drive.Button(login, "Entrar").PerformClick();
+               }))
+        {
+            splash.Show();
+            for (var waited = 0; waited < 100 && !status.Text.StartsWith("No se pudo iniciar"); waited++) Drive.Pump(100);
+        }
+
+        Assert.Equal(("No se pudo iniciar Posly. El stock inicial no puede ser negativo.", true), (status.Text, splash.Visible));
+        Drive.Key(splash, Keys.Escape);
+        Assert.True(splash.IsDisposed);
+    }
 }
