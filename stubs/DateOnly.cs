@@ -25,6 +25,8 @@ public readonly struct DateOnly : IComparable<DateOnly>, IEquatable<DateOnly>
 
     public string ToString(string? format) => _date.ToString(format ?? "d", CultureInfo.CurrentCulture);
 
+    public string ToString(string? format, IFormatProvider? provider) => _date.ToString(format ?? "d", provider);
+
     public override string ToString() => _date.ToString("d", CultureInfo.CurrentCulture);
 
     public int CompareTo(DateOnly other) => _date.CompareTo(other._date);

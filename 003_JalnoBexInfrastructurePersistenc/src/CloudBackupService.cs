@@ -206,10 +206,11 @@ public sealed class CloudBackupService
     /// </summary>
     internal static string? ObjectKeyFromFileName(string fileName)
     {
-        int separator = fileName.IndexOf("__", StringComparison.Ordinal);
+        int separator = fileName.LastIndexOf("__", StringComparison.Ordinal);
         // Example: "ABC__S1.zip.enc" gives separator 3, licence "ABC", stamp "S1" and key
         // "ABC/jalnobex_backup_S1.zip.enc"; a name that starts with "__" or lacks it returns null,
-        // and the suffix check ignores case.
+        // and the suffix check ignores case. The last "__" is taken, as the stamp never holds one while
+        // a licence may ("A_" gives "A___S1.zip.enc", split after "A_").
         if (separator <= 0 || !fileName.EndsWith(".zip.enc", StringComparison.OrdinalIgnoreCase))
         {
             return null;

@@ -257,7 +257,7 @@ ORDER BY dates.d;";
                 ReturnExits = Money(reader, 6),
                 ExpectedCash = expected,
                 CountedCash = isClosed ? counted : null,
-                Difference = counted.HasValue ? Round(counted.Value - expected) : null,
+                Difference = isClosed && counted.HasValue ? Round(counted.Value - expected) : null,
                 IsClosed = isClosed
             });
         }

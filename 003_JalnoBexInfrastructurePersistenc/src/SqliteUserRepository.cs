@@ -126,12 +126,12 @@ FROM Users";
         command.Parameters.AddWithValue("@FirstName", user.FirstName);
         command.Parameters.AddWithValue("@LastName", user.LastName);
         // Dates are written as yyyy-MM-dd text, the exact format Map parses back.
-        command.Parameters.AddWithValue("@BirthDate", user.BirthDate.ToString("yyyy-MM-dd"));
+        command.Parameters.AddWithValue("@BirthDate", user.BirthDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
         command.Parameters.AddWithValue("@JobTitle", user.JobTitle);
         command.Parameters.AddWithValue("@Phone", user.Phone);
         command.Parameters.AddWithValue("@Email", user.Email);
         // A missing hire date or photo is written as DBNull, which Map turns back into null.
-        command.Parameters.AddWithValue("@HireDate", user.HireDate?.ToString("yyyy-MM-dd") ?? (object)DBNull.Value);
+        command.Parameters.AddWithValue("@HireDate", user.HireDate?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) ?? (object)DBNull.Value);
         command.Parameters.AddWithValue("@Notes", user.Notes);
         command.Parameters.AddWithValue("@Photo", user.Photo ?? (object)DBNull.Value);
         // The active flag is stored as 0 or 1, and the permissions enum is stored as its integer
