@@ -286,9 +286,9 @@ public class AddProductForm : Form
             numStock.Maximum = Math.Max(numStock.Maximum, _productToEdit.Stock);
             numMinStock.Maximum = Math.Max(numMinStock.Maximum, _productToEdit.MinStock);
             numDesiredStock.Maximum = Math.Max(numDesiredStock.Maximum, _productToEdit.DesiredStock);
-            numStock.Value = Math.Min(numStock.Maximum, _productToEdit.Stock);
-            numMinStock.Value = Math.Min(numMinStock.Maximum, _productToEdit.MinStock);
-            numDesiredStock.Value = Math.Min(numDesiredStock.Maximum, _productToEdit.DesiredStock);
+            numStock.Value = _productToEdit.Stock;
+            numMinStock.Value = _productToEdit.MinStock;
+            numDesiredStock.Value = _productToEdit.DesiredStock;
             _imageBytes = _productToEdit.Image;
             _discountKind = _productToEdit.DiscountKind;
             _discountValue = _productToEdit.DiscountValue;

@@ -983,7 +983,6 @@ namespace JalnoBex.Infrastructure.UI
                 _productRepository,
                 _appSettings,
                 new ProcessSaleReturnUseCase(_productRepository));
-            form.Owner = this;
             form.ShowDialog();
         }
 
@@ -1011,7 +1010,6 @@ namespace JalnoBex.Infrastructure.UI
         {
             if (!Allow(UserPermission.Reports)) return;
             using var form = new GrossProfitReportForm(_getGrossProfitSummaryUseCase);
-            form.Owner = this;
             form.ShowDialog();
         }
 
@@ -1029,7 +1027,6 @@ namespace JalnoBex.Infrastructure.UI
                 mode,
                 _cloudBackup,
                 _subscriptionService.PremiumLicenseId);
-            form.Owner = this;
             form.ShowDialog();
         }
 
@@ -1037,7 +1034,6 @@ namespace JalnoBex.Infrastructure.UI
         {
             if (!Allow(UserPermission.Cash)) return;
             using var form = new CashMovementsForm(_getCashMovementsUseCase, _registerCashMovementUseCase, _getDailyCashSummaryUseCase);
-            form.Owner = this;
             form.ShowDialog();
         }
 
@@ -1967,8 +1963,6 @@ namespace JalnoBex.Infrastructure.UI
                 RefreshActiveCartPrices();
 
                 using var checkoutForm = new CheckoutForm(_saleTotal);
-                // Owned by this window, as every dialog opened here, so OnSerialBarcode ignores scans meanwhile.
-                checkoutForm.Owner = this;
                 if (checkoutForm.ShowDialog() == DialogResult.OK)
                 {
                     string paymentMethod = checkoutForm.SelectedPaymentMethod;
@@ -2020,7 +2014,6 @@ namespace JalnoBex.Infrastructure.UI
             if (!Allow(UserPermission.Products))
                 return;
             using var form = new AddProductForm(_addProductUseCase);
-            form.Owner = this;
             if (form.ShowDialog() == DialogResult.OK)
             {
                 txtBuscador.Clear();
@@ -2197,8 +2190,8 @@ namespace JalnoBex.Infrastructure.UI
         /// <summary>
         /// Receives codes from the serial scanner, which may call from another thread. The call is
         /// re-posted to the UI thread with BeginInvoke, and the IsDisposed check runs again when it
-        /// arrives. Scans are ignored while any form owned by this one is visible, so no code is
-        /// added behind an open dialog.
+        /// arrives. Scans are ignored while any other modal window is open, owned or not, so no code
+        /// is added behind an open dialog such as the payment window.
         /// </summary>
         private void OnSerialBarcode(object? sender, string code)
         {
@@ -2211,7 +2204,7 @@ namespace JalnoBex.Infrastructure.UI
                 return;
             }
 
-            if (OwnedForms.Any(form => form.Visible))
+            if (System.Windows.Forms.Application.OpenForms.Cast<Form>().Any(form => form != this && form.Modal && form.Visible))
                 return;
 
             ApplyScannedCode(code);
@@ -2410,7 +2403,6 @@ namespace JalnoBex.Infrastructure.UI
                 if (product != null)
                 {
                     using var form = new AddProductForm(_updateProductUseCase, product); // Reutilizamos el formulario en modo edición
-                    form.Owner = this;
                     if (form.ShowDialog() == DialogResult.OK)
                     {
                         TxtBuscador_TextChanged(this, EventArgs.Empty); // Refrescar la grilla de búsqueda
@@ -2529,7 +2521,6 @@ namespace JalnoBex.Infrastructure.UI
                 if (product != null)
                 {
                     using var form = new AdjustStockForm(_adjustStockUseCase, product);
-                    form.Owner = this;
                     if (form.ShowDialog() == DialogResult.OK)
                     {
                         TxtBuscador_TextChanged(this, EventArgs.Empty);
