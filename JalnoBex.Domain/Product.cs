@@ -364,8 +364,8 @@ public class Product
         // discounted.
         EnsureDiscountKeepsMargin(costPrice, retailPrice, discountKind, discountValue, "venta");
 
-        if (wholesalePrice is { } wholesaleCost)
-            EnsureDiscountKeepsMargin(costPrice, wholesaleCost, discountKind, discountValue, "mayoreo");
+        if (wholesalePrice is { } wholesaleBase)
+            EnsureDiscountKeepsMargin(costPrice, wholesaleBase, discountKind, discountValue, "mayoreo");
     }
 
     /// <summary>
