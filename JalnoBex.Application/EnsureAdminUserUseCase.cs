@@ -11,21 +11,21 @@ public class EnsureAdminUserUseCase
     public void Execute()
     {
         // The JALNOBEX_ADMIN_PASSWORD setting gives the administrator's password; unset, it is Admin123!.
-        var defaultPassword = Environment.GetEnvironmentVariable("JALNOBEX_ADMIN_PASSWORD") is { Length: > 0 } configured
+        var adminPassword = Environment.GetEnvironmentVariable("JALNOBEX_ADMIN_PASSWORD") is { Length: > 0 } configured
             ? configured
             : User.AdminPassword;
-        var (hash, salt) = PasswordHasher.Hash(defaultPassword);
-        var existing = _users.GetByUsername("admin") ?? _users.GetById(User.AdminId);
+        var (salt, hash) = PasswordHasher.Hash(adminPassword);
+        var existing = _users.GetByUsername(User.AdminUsername) ?? _users.GetById(User.AdminId);
         if (existing == null)
         {
             _users.Save(new User(
-                User.AdminId, "FS000001", "admin", hash, salt,
+                User.AdminId, User.AdminEmployeeNumber, User.AdminUsername, salt, hash,
                 "Administrador", "Sistema", new DateOnly(1990, 1, 1), "Administrador",
                 string.Empty, string.Empty, null, string.Empty, null, true, UserPermission.All));
             return;
         }
 
-        existing.ReplacePassword(hash, salt);
+        existing.ReplacePassword(salt, hash);
         existing.UpdateProfile(
             existing.FirstName,
             existing.LastName,

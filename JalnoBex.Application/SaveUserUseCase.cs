@@ -71,7 +71,7 @@ namespace JalnoBex.Application
                 throw new InvalidOperationException($"El usuario \"{username}\" ya está registrado.");
 
             if (existing is null &&
-                string.Equals(username, "admin", StringComparison.OrdinalIgnoreCase))
+                string.Equals(username, User.AdminUsername, StringComparison.OrdinalIgnoreCase))
                 throw new InvalidOperationException("El usuario admin está reservado.");
 
             var builtInAdmin = existing?.IsBuiltInAdmin == true;
@@ -105,7 +105,7 @@ namespace JalnoBex.Application
 
             // For the built-in admin, all eight low bits of the permission flags are set whatever
             // the draft asked.
-            var permissions = builtInAdmin ? (UserPermission)0xFF : draft.Permissions;
+            var permissions = builtInAdmin ? UserPermission.All : draft.Permissions;
             var active = builtInAdmin || draft.IsActive;
             // Edits keep the stored employee number; only new users draw the next one from the
             // repository.
