@@ -25,13 +25,13 @@ namespace JalnoBex.Application
                 throw new KeyNotFoundException($"No se encontró el producto con código '{barcode}' para ajustar stock.");
             }
 
-            var (previousStock, adjustedStock, quantityDelta) = product.AdjustStock(newStock);
+            var (previousStock, quantityDelta, adjustedStock) = product.AdjustStock(newStock);
 
             var movement = StockMovementFactory.CreateIfChanged(
                 product,
                 StockMovementKind.AjusteAuditoria,
                 previousStock,
-                quantityDelta,
+                adjustedStock,
                 notes: string.IsNullOrWhiteSpace(notes) ? "Ajuste de auditoría" : notes);
 
             // Persistir producto + movimiento en una sola operación para evitar

@@ -251,12 +251,12 @@ public class ProcessSaleReturnUseCase
             amounts[i] = decimal.Round(grossReturned * sale.Total / sale.Subtotal, 2, MidpointRounding.AwayFromZero);
         }
 
-        decimal unrounded = amounts.Sum();
+        decimal scaledTotal = amounts.Sum();
         // If the scaled amounts exceed what is left, the excess is taken from the last lines
         // first, and no line goes below zero.
-        if (unrounded > remainingSaleAmount)
+        if (scaledTotal > remainingSaleAmount)
         {
-            decimal excess = unrounded - remainingSaleAmount;
+            decimal excess = scaledTotal - remainingSaleAmount;
             for (int i = amounts.Length - 1; i >= 0 && excess > 0m; i--)
             {
                 decimal adjustment = Math.Min(amounts[i], excess);

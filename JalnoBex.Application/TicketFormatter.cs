@@ -90,11 +90,11 @@ namespace JalnoBex.Application
                 else if (w >= 48)
                     productName = item.ProductName;
 
-                var itemQty = item.Unit.FormatQuantity(item.Quantity) + " " + productName;
+                var quantityAndName = item.Unit.FormatQuantity(item.Quantity) + " " + productName;
                 var itemTotal = $"${item.Subtotal:N2}";
                 // FormatLine pushes the total to the right edge and shortens the name part if both
                 // do not fit.
-                buf.AppendLine(FormatLine(itemQty, itemTotal, w));
+                buf.AppendLine(FormatLine(quantityAndName, itemTotal, w));
             }
 
             buf.AppendLine(new string('-', w));
