@@ -190,9 +190,7 @@ public class GrossProfitReportForm : Form
 
     private Control CreateSalesCostSection()
     {
-        // The result is cast to GroupBox here, while CreateDateSection uses it uncast; both only
-        // add a child layout to it.
-        var group = (GroupBox)UiHelp.CreateGroupBox(
+        var group = UiHelp.CreateGroupBox(
             "Ventas y costo",
             "Totales del rango seleccionado.\n\n• Total vendido: suma de cantidad × precio de venta.\n• Costo total vendido: suma de cantidad × costo guardado en el ticket.");
 
@@ -224,7 +222,7 @@ public class GrossProfitReportForm : Form
 
     private Control CreateProfitSection()
     {
-        var group = (GroupBox)UiHelp.CreateGroupBox(
+        var group = UiHelp.CreateGroupBox(
             "Ganancia neta real",
             "Ganancia neta real sobre la mercancía vendida.\n\n• Ganancia neta = Total vendido − Costo total vendido.\n• Margen % = Ganancia neta ÷ Total vendido × 100.\n\nSi no hay ventas en el rango, el margen es 0 %.");
 

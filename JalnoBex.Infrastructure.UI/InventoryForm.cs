@@ -115,8 +115,7 @@ public class InventoryForm : Form
     /// </summary>
     private Control CreateHeaderSection()
     {
-        // The cast assumes UiHelp.CreateGroupBox returns a GroupBox and throws otherwise.
-        var group = (GroupBox)UiHelp.CreateGroupBox(
+        var group = UiHelp.CreateGroupBox(
             "Consulta de inventario",
             "Consulta de existencias. No agrega productos al carrito.\n\n" +
             "• Se abre con F8, desde Productos o desde la barra.\n" +
@@ -163,7 +162,7 @@ public class InventoryForm : Form
 
     private Control CreateGridSection()
     {
-        var group = (GroupBox)UiHelp.CreateGroupBox(
+        var group = UiHelp.CreateGroupBox(
             "Productos en existencia",
             "Productos activos del catálogo.\n\n" +
             "• Rojo: agotado. Amarillo: bajo el mínimo.\n" +
@@ -255,7 +254,7 @@ public class InventoryForm : Form
 
     private Control CreateDetailSection()
     {
-        var group = (GroupBox)UiHelp.CreateGroupBox(
+        var group = UiHelp.CreateGroupBox(
             "Ficha del producto",
             "Datos del producto seleccionado: código, unidad, stock, mínimo, deseado, precio y costo.\n\n" +
             "Solo información. No modifica el inventario ni la venta.");

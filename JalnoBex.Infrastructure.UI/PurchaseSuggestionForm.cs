@@ -72,7 +72,7 @@ public class PurchaseSuggestionForm : Form
 
     private Control CreateHeaderSection()
     {
-        var group = (Control)UiHelp.CreateGroupBox("Sugerido de compra",
+        var group = UiHelp.CreateGroupBox("Sugerido de compra",
             "Listado de productos agotados o por debajo del stock mínimo.\n\n" +
             "• A pedir = Stock deseado − Stock actual (mínimo 0).\n" +
             "• Rojo: agotado. Amarillo: bajo el mínimo.\n" +
@@ -96,7 +96,7 @@ public class PurchaseSuggestionForm : Form
 
     private Control CreateGridSection()
     {
-        var group = (Control)UiHelp.CreateGroupBox("Productos a reabastecer",
+        var group = UiHelp.CreateGroupBox("Productos a reabastecer",
             "Productos que requieren reabastecimiento.\n\n" +
             "• Orden: primero agotados, luego bajo mínimo.\n" +
             "• Usa Exportar CSV para enviar el listado al proveedor.\n" +
