@@ -63,16 +63,11 @@ internal static class ReportCharts
         {
             ("opening", "Apertura", (Func<IGrouping<(DateTime Start, string Label), CashCloseReportDay>, decimal>)(
                 group => group.OrderBy(day => day.BusinessDate).First().OpeningCash)),
-            ("cashSales", "Ventas en efectivo", (Func<IGrouping<(DateTime Start, string Label), CashCloseReportDay>, decimal>)(
-                group => group.Sum(day => day.CashSales))),
-            ("entries", "Entradas", (Func<IGrouping<(DateTime Start, string Label), CashCloseReportDay>, decimal>)(
-                group => group.Sum(day => day.Entries))),
-            ("exits", "Salidas", (Func<IGrouping<(DateTime Start, string Label), CashCloseReportDay>, decimal>)(
-                group => group.Sum(day => day.Exits))),
-            ("expected", "Esperado", (Func<IGrouping<(DateTime Start, string Label), CashCloseReportDay>, decimal>)(
-                group => group.OrderBy(day => day.BusinessDate).Last().ExpectedCash)),
-            ("counted", "Contado", (Func<IGrouping<(DateTime Start, string Label), CashCloseReportDay>, decimal>)(
-                group => group.OrderBy(day => day.BusinessDate).Last().CountedCash ?? 0m)),
+            ("cashSales", "Ventas en efectivo", group => group.Sum(day => day.CashSales)),
+            ("entries", "Entradas", group => group.Sum(day => day.Entries)),
+            ("exits", "Salidas", group => group.Sum(day => day.Exits)),
+            ("expected", "Esperado", group => group.OrderBy(day => day.BusinessDate).Last().ExpectedCash),
+            ("counted", "Contado", group => group.OrderBy(day => day.BusinessDate).Last().CountedCash ?? 0m),
         };
 
         return [TimeLines(
