@@ -464,12 +464,12 @@ public class InventoryForm : Form
         // Low stock excludes out-of-stock items, so no product is counted twice. For example, with
         // 12 rows where 2 are out of stock and 3 others are below minimum, the label reads "12 de
         // 40 producto(s) · 2 agotado(s) · 3 bajo mínimo".
-        var out_ = _visible.Count(p => p.IsOutOfStock);
+        var outOfStock = _visible.Count(p => p.IsOutOfStock);
         var low = _visible.Count(p => !p.IsOutOfStock && p.IsBelowMinimum);
         var scope = string.IsNullOrEmpty(term)
             ? $"{_visible.Count} producto(s)"
             : $"{_visible.Count} de {_all.Count} producto(s)";
-        lblSummary.Text = $"{scope} · {out_} agotado(s) · {low} bajo mínimo";
+        lblSummary.Text = $"{scope} · {outOfStock} agotado(s) · {low} bajo mínimo";
         // Export is disabled whenever the filter leaves no rows.
         btnExport.Enabled = _visible.Count > 0;
 

@@ -434,8 +434,7 @@ namespace JalnoBex.Infrastructure.UI
                 // Format "N" gives 32 hex digits with no hyphens. The first 8, in upper case,
                 // become a short reference: an id starting `3f2a9c1b-` shows as `3F2A9C1B`. A
                 // movement with no reference id gets an empty string.
-                var short8 = m.ReferenceId.HasValue ? m.ReferenceId.Value.ToString("N")[..8].ToUpperInvariant() : string.Empty;
-                var reference = short8;
+                var reference = m.ReferenceId.HasValue ? m.ReferenceId.Value.ToString("N")[..8].ToUpperInvariant() : string.Empty;
                 if (!string.IsNullOrWhiteSpace(m.Notes))
                 {
                     // Notes are appended after " · " when a short id exists, so the cell reads

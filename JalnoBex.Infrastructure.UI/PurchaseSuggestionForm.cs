@@ -199,7 +199,7 @@ public class PurchaseSuggestionForm : Form
     /// </summary>
     private static Button CreateButton(string text, bool primary)
     {
-        var btn = new Button
+        return new Button
         {
             Text        = text,
             AutoSize    = true,
@@ -208,7 +208,6 @@ public class PurchaseSuggestionForm : Form
             BackColor   = primary ? Color.FromArgb(220, 235, 255) : SystemColors.Control,
             FlatStyle   = FlatStyle.Standard
         };
-        return btn;
     }
 
     /// <summary>
@@ -429,10 +428,10 @@ internal sealed class ReorderSuggestionPrintDocument : PrintDocument
         y += 22f;
 
         // Every line that is not out of stock is counted under Bajo mínimo.
-        var monto = $"Generado: {_generatedAt:dd/MM/yyyy HH:mm}   ·   {_lines.Count} producto(s)   ·   " +
-                    $"Agotados: {_lines.Count(l => l.IsOutOfStock)}   ·   " +
-                    $"Bajo mínimo: {_lines.Count(l => !l.IsOutOfStock)}";
-        g.DrawString(monto, SubtitleFont, mutedBrush, margin.Left + 12f, y);
+        var subtitle = $"Generado: {_generatedAt:dd/MM/yyyy HH:mm}   ·   {_lines.Count} producto(s)   ·   " +
+                       $"Agotados: {_lines.Count(l => l.IsOutOfStock)}   ·   " +
+                       $"Bajo mínimo: {_lines.Count(l => !l.IsOutOfStock)}";
+        g.DrawString(subtitle, SubtitleFont, mutedBrush, margin.Left + 12f, y);
         y += 20f;
 
         using var rule = new Pen(Color.FromArgb(0, 70, 180), 1.5f);

@@ -214,20 +214,20 @@ public class SalesHistoryForm : Form
         var details = _productRepository.GetSaleDetails(saleId);
         var returnedTotals = _productRepository.GetSaleReturnTotals(saleId);
         // Mutable copy of the returned quantities per product, consumed line by line below.
-        var remainingReturnableByProduct = returnedTotals.QuantityByProductId.ToDictionary(pair => pair.Key, pair => pair.Value);
+        var returnedLeftByProduct = returnedTotals.QuantityByProductId.ToDictionary(pair => pair.Key, pair => pair.Value);
 
         foreach (var d in details)
         {
             var returnedQty = 0m;
-            if (remainingReturnableByProduct.TryGetValue(d.ProductId, out var remainingQty) && remainingQty > 0m)
+            if (returnedLeftByProduct.TryGetValue(d.ProductId, out var returnedLeft) && returnedLeft > 0m)
             {
                 // Returned quantity is spread over lines of the same product in grid order. With
                 // lines of 3 and 2 and 4 returned, the first line shows 3 and leaves 1, and the
                 // second shows 1. Both sides are rounded to the unit's decimal places first.
                 returnedQty = Math.Min(
                     decimal.Round(d.Quantity, d.Unit.MaxDecimalPlaces(), MidpointRounding.AwayFromZero),
-                    decimal.Round(remainingQty, d.Unit.MaxDecimalPlaces(), MidpointRounding.AwayFromZero));
-                remainingReturnableByProduct[d.ProductId] = remainingQty - returnedQty;
+                    decimal.Round(returnedLeft, d.Unit.MaxDecimalPlaces(), MidpointRounding.AwayFromZero));
+                returnedLeftByProduct[d.ProductId] = returnedLeft - returnedQty;
             }
 
             var displayName = returnedQty > 0m
