@@ -299,7 +299,7 @@ public class InventoryForm : Form
 
     private static Button CreateButton(string text, bool primary)
     {
-        var b = new Button
+        var button = new Button
         {
             Text = text,
             AutoSize = true,
@@ -307,9 +307,9 @@ public class InventoryForm : Form
             Margin = new Padding(6, 0, 0, 0)
         };
         // The primary button gets a light blue tint; the others keep the system colour.
-        b.BackColor = primary ? Color.FromArgb(220, 235, 255) : SystemColors.Control;
-        b.FlatStyle = FlatStyle.Standard;
-        return b;
+        button.BackColor = primary ? Color.FromArgb(220, 235, 255) : SystemColors.Control;
+        button.FlatStyle = FlatStyle.Standard;
+        return button;
     }
 
     private ContextMenuStrip CreateProductMenu()
