@@ -54,7 +54,7 @@ internal static class ReportCharts
         // The x axis and every series below are built from this one ordered list, which keeps
         // values aligned with their bucket starts.
         var groups = days.GroupBy(day => Bucket(day.BusinessDate, grouping))
-            .OrderBy(group => group.Key.Item1).ToList();
+            .OrderBy(group => group.Key.Start).ToList();
 
         // Flows are summed over the bucket, while balances come from one end of it: opening from
         // the earliest day, expected and counted from the latest. A bucket whose latest day has no
@@ -72,7 +72,7 @@ internal static class ReportCharts
 
         return [TimeLines(
             "Corte de caja",
-            groups.Select(group => (group.Key.Item1, group.Key.Item2)).ToList(),
+            groups.Select(group => (group.Key.Start, group.Key.Label)).ToList(),
             defs.Where(item => series.Contains(item.Item1))
                 .Select(item => (item.Item2, groups.Select(group => (double)item.Item3(group)).ToArray()))
                 .ToList())];

@@ -63,7 +63,7 @@ internal static class ReportDocuments
             Rows = report.Lines.Select(line => new[]
             {
                 line.SaleOutsidePeriod ? line.Ticket + " *" : line.Ticket,
-                ReportText.Day(line.OccurredAt),
+                ReportText.Timestamp(line.OccurredAt),
                 line.Barcode,
                 line.ProductName,
                 ReportText.Qty(line.Quantity),

@@ -17,7 +17,7 @@ internal static class ReportText
     /// </summary>
     public static string Qty(decimal value) => value.ToString("0.###", Es);
 
-    public static string Day(DateTime value) => value.ToString("dd/MM/yyyy HH:mm", Es);
+    public static string Timestamp(DateTime value) => value.ToString("dd/MM/yyyy HH:mm", Es);
 
     public static string Date(DateTime value) => value.ToString("dd/MM/yyyy", Es);
 
