@@ -12,11 +12,11 @@ public class SqliteDbContext
 
     public SqliteDbContext()
     {
-        var baseFolder = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "JalnoBex");
+        var baseFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "JalnoBex");
         DataFolder = baseFolder;
-        if (!System.IO.Directory.Exists(baseFolder))
-            System.IO.Directory.CreateDirectory(baseFolder);
-        DatabasePath = System.IO.Path.Combine(baseFolder, "jalnobex.db");
+        if (!Directory.Exists(baseFolder))
+            Directory.CreateDirectory(baseFolder);
+        DatabasePath = Path.Combine(baseFolder, "jalnobex.db");
         _connectionString = $"Data Source={DatabasePath};";
         InitializeDatabase();
     }
@@ -31,9 +31,9 @@ public class SqliteDbContext
     /// <summary>Crea un respaldo consistente de la base (stream backup) en la ruta indicada.</summary>
     public void BackupTo(string destinationPath)
     {
-        var dir = System.IO.Path.GetDirectoryName(destinationPath);
+        var dir = Path.GetDirectoryName(destinationPath);
         if (!string.IsNullOrEmpty(dir))
-            System.IO.Directory.CreateDirectory(dir);
+            Directory.CreateDirectory(dir);
         using var src = CreateConnection();
         src.Open();
         using var dst = new SqliteConnection($"Data Source={destinationPath};Pooling=False");
@@ -44,12 +44,12 @@ public class SqliteDbContext
     /// <summary>Sustituye la base en uso por un respaldo. Cierra conexiones del pool y elimina WAL.</summary>
     public void RestoreFrom(string backupPath)
     {
-        if (string.IsNullOrWhiteSpace(backupPath) || !System.IO.File.Exists(backupPath))
-            throw new System.IO.FileNotFoundException("No se encontró el respaldo.", backupPath);
-        var sourcePath = System.IO.Path.GetFullPath(backupPath);
-        var destPath = System.IO.Path.GetFullPath(DatabasePath);
-        if (string.Equals(sourcePath, destPath, System.StringComparison.OrdinalIgnoreCase))
-            throw new System.InvalidOperationException("El archivo elegido es la base en uso.");
+        if (string.IsNullOrWhiteSpace(backupPath) || !File.Exists(backupPath))
+            throw new FileNotFoundException("No se encontró el respaldo.", backupPath);
+        var sourcePath = Path.GetFullPath(backupPath);
+        var destPath = Path.GetFullPath(DatabasePath);
+        if (string.Equals(sourcePath, destPath, StringComparison.OrdinalIgnoreCase))
+            throw new InvalidOperationException("El archivo elegido es la base en uso.");
         using (var con = CreateConnection())
         {
             con.Open();
@@ -61,7 +61,7 @@ public class SqliteDbContext
         }
 
         SqliteConnection.ClearAllPools();
-        System.IO.File.Copy(sourcePath, destPath, overwrite: true);
+        File.Copy(sourcePath, destPath, overwrite: true);
         TryDelete(destPath + "-wal");
         TryDelete(destPath + "-shm");
     }
@@ -73,8 +73,8 @@ public class SqliteDbContext
     /// </summary>
     private static void TryDelete(string path)
     {
-        if (System.IO.File.Exists(path))
-            System.IO.File.Delete(path);
+        if (File.Exists(path))
+            File.Delete(path);
     }
 
     /// <summary>
@@ -246,7 +246,7 @@ public class SqliteDbContext
     {
         using var cmd = new SqliteCommand("PRAGMA table_info(CashCloses);", connection);
         using var reader = cmd.ExecuteReader();
-        var columns = new System.Collections.Generic.HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
+        var columns = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         while (reader.Read())
             columns.Add(reader.GetString(1));
         reader.Close();
@@ -277,7 +277,7 @@ public class SqliteDbContext
     {
         using var pragma = new SqliteCommand("PRAGMA table_info(Sales);", connection);
         using var reader = pragma.ExecuteReader();
-        var columns = new System.Collections.Generic.HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
+        var columns = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         while (reader.Read())
             columns.Add(reader.GetString(1));
         reader.Close();
@@ -316,7 +316,7 @@ public class SqliteDbContext
     {
         using var pragma = new SqliteCommand("PRAGMA table_info(SaleDetails);", connection);
         using var reader = pragma.ExecuteReader();
-        var columns = new System.Collections.Generic.HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
+        var columns = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         while (reader.Read())
             columns.Add(reader.GetString(1));
         reader.Close();
@@ -344,7 +344,7 @@ public class SqliteDbContext
     {
         using var pragma = new SqliteCommand("PRAGMA table_info(Products);", connection);
         using var reader = pragma.ExecuteReader();
-        var columns = new System.Collections.Generic.HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
+        var columns = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         while (reader.Read())
             columns.Add(reader.GetString(1));
         reader.Close();
@@ -363,7 +363,7 @@ public class SqliteDbContext
     {
         using var pragma = new SqliteCommand("PRAGMA table_info(Products);", connection);
         using var reader = pragma.ExecuteReader();
-        var columns = new System.Collections.Generic.HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
+        var columns = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         while (reader.Read())
             columns.Add(reader.GetString(1));
         reader.Close();
@@ -388,7 +388,7 @@ public class SqliteDbContext
     {
         using var pragma = new SqliteCommand("PRAGMA table_info(Products);", connection);
         using var reader = pragma.ExecuteReader();
-        var columns = new System.Collections.Generic.HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
+        var columns = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         while (reader.Read())
             columns.Add(reader.GetString(1));
         reader.Close();
@@ -413,7 +413,7 @@ public class SqliteDbContext
     {
         using var pragma = new SqliteCommand("PRAGMA table_info(Products);", connection);
         using var reader = pragma.ExecuteReader();
-        var columns = new System.Collections.Generic.HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
+        var columns = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         while (reader.Read())
             columns.Add(reader.GetString(1));
         reader.Close();
@@ -431,7 +431,7 @@ public class SqliteDbContext
     {
         using var pragma = new SqliteCommand("PRAGMA table_info(Products);", connection);
         using var reader = pragma.ExecuteReader();
-        var columns = new System.Collections.Generic.HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
+        var columns = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         while (reader.Read())
             columns.Add(reader.GetString(1));
         reader.Close();
@@ -468,7 +468,7 @@ public class SqliteDbContext
     {
         using var pragma = new SqliteCommand("PRAGMA table_info(Sales);", connection);
         using var reader = pragma.ExecuteReader();
-        var columns = new System.Collections.Generic.HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
+        var columns = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         while (reader.Read())
             columns.Add(reader.GetString(1));
         reader.Close();
@@ -486,7 +486,7 @@ public class SqliteDbContext
     {
         using var pragma = new SqliteCommand("PRAGMA table_info(SaleDetails);", connection);
         using var reader = pragma.ExecuteReader();
-        var columns = new System.Collections.Generic.HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
+        var columns = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         while (reader.Read())
             columns.Add(reader.GetString(1));
         reader.Close();
