@@ -573,7 +573,7 @@ namespace JalnoBex.Infrastructure.Persistence
                     reader.GetString(3),
                     DateTime.Parse(reader.GetString(4)),
                     StockMovement.ParseKind(reader.GetString(5)),
-                    Convert.ToDecimal(reader.GetValue(6)),   // cantidades fraccionarias (migración 006)
+                    Convert.ToDecimal(reader.GetValue(6)),   // cantidades fraccionarias
                     Convert.ToDecimal(reader.GetValue(7)),
                     Convert.ToDecimal(reader.GetValue(8)),
                     reader.GetString(9),
@@ -671,12 +671,12 @@ namespace JalnoBex.Infrastructure.Persistence
 
             while (reader.Read())
             {
-                // CostPrice nullable: las ventas antiguas (precondición de migración 005) lo traen NULL.
+                // CostPrice nullable: las ventas antiguas lo traen NULL.
                 lista.Add(new SaleItem(
                     Guid.Parse(reader.GetString(0)),
                     reader.GetString(1),
                     reader.GetString(2),
-                    Convert.ToDecimal(reader.GetValue(3)),   // cantidades fraccionarias (migración 006)
+                    Convert.ToDecimal(reader.GetValue(3)),   // cantidades fraccionarias
                     reader.GetDecimal(4),
                     reader.IsDBNull(5) ? 0m : reader.GetDecimal(5),
                     reader.IsDBNull(6) ? UnitOfMeasure.Pieza : UnitOfMeasureExtensions.ParseOrDefault(reader.GetString(6))
@@ -1009,7 +1009,7 @@ namespace JalnoBex.Infrastructure.Persistence
         {
             // La unidad se lee primero porque decide los decimales máximos de
             // la cantidad: toda lectura de Stock/MinStock/DesiredStock debe
-            // quedar redondeada a esa escala (migración 006).
+            // quedar redondeada a esa escala.
             var unit = reader.FieldCount > 6 && !reader.IsDBNull(6)
                 ? UnitOfMeasureExtensions.ParseOrDefault(reader.GetString(6))
                 : UnitOfMeasure.Pieza;
@@ -1432,9 +1432,9 @@ namespace JalnoBex.Infrastructure.Persistence
         }
 
         // Todos los campos editables de un Product van siempre.
-        // Migración 007: DiscountKind + DiscountValue (promoción por producto).
-        // Migración 008: fechas opcionales de vigencia de la promoción.
-        // Migración 009: precio mayoreo + cantidad mínima.
+        // DiscountKind + DiscountValue (promoción por producto).
+        // Fechas opcionales de vigencia de la promoción.
+        // Precio mayoreo + cantidad mínima.
         private static void BindProductParameters(SqliteCommand command, Product product)
         {
             // One parameter set serves both the INSERT and the UPDATE statements. The UPDATE
@@ -1475,7 +1475,7 @@ namespace JalnoBex.Infrastructure.Persistence
             return DateOnly.Parse(reader.GetString(ordinal));
         }
 
-        // Columnas nullable (migración 009: precio mayoreo / cantidad mínima).
+        // Columnas nullable (precio mayoreo / cantidad mínima).
         private static decimal? ReadNullableMoney(SqliteDataReader reader, int ordinal)
         {
             // Applies the same missing-or-NULL rule as ReadDateOnly, then ReadMoney's rounding to
@@ -1484,8 +1484,8 @@ namespace JalnoBex.Infrastructure.Persistence
             return ReadMoney(reader, ordinal);
         }
 
-        // Cantidad fraccionaria redondeada a la escala de la unidad del producto
-        // (migración 006) — coherente con Stock/MinStock/DesiredStock.
+        // Cantidad fraccionaria redondeada a la escala de la unidad del producto,
+        // coherente con Stock/MinStock/DesiredStock.
         private static decimal? ReadNullableQuantity(SqliteDataReader reader, int ordinal, UnitOfMeasure unit)
         {
             // The unit is passed in because MapProduct has already read it; this rounding
