@@ -270,7 +270,7 @@ public static class HardwareSeedCatalog
         // changed.
         var products = CreateProducts();
         // One movement is built per product, in the same order as the products. Each is an
-        // Adjustment that records zero next to the product's own stock, marking an opening balance
+        // initial load (CargaInicial) that records zero next to the product's own stock, marking an opening balance
         // for an item that had nothing before. It also carries null and the label "Catálogo
         // inicial". ToList builds every movement before the save call, so the repository receives
         // two complete lists.
