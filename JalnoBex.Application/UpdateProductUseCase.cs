@@ -1,5 +1,5 @@
 /*
- * Saves an edited product. It loads the stored version by barcode, derives an Edition stock
+ * Saves an edited product. It loads the stored version by barcode, derives an audit adjustment (AjusteAuditoria) stock
  * movement from the stock difference, and passes both to one repository update; when stock is
  * unchanged, the movement is null.
  */
