@@ -104,6 +104,8 @@ namespace JalnoBex.Infrastructure.UI
         /// then closing Venta 2, the next new cart is labelled Venta 3, not Venta 2.
         /// </summary>
         private int _nextCartNumber = 1;
+        /// <summary>Most carts the counter keeps open at once.</summary>
+        private const int MaxCartSessions = 5;
         /// <summary>
         /// Set while tabs are added, removed or selected from code. TabsCarts_SelectedIndexChanged
         /// then ignores those changes instead of starting a second, nested cart switch.
@@ -1814,10 +1816,10 @@ namespace JalnoBex.Infrastructure.UI
         {
             if (!Allow(UserPermission.Sell, quiet: true))
                 return;
-            if (_cartSessions.Count >= 5)
+            if (_cartSessions.Count >= MaxCartSessions)
             {
                 MessageBox.Show(
-                    $"Solo puedes tener hasta {5} ventas en espera al mismo tiempo.",
+                    $"Solo puedes tener hasta {MaxCartSessions} ventas en espera al mismo tiempo.",
                     "Límite de carritos",
                     MessageBoxButtons.OK,
                     MessageBoxIcon.Information);
@@ -2454,10 +2456,9 @@ namespace JalnoBex.Infrastructure.UI
                     if (importResult.SkippedByLimit > 0 && importResult.Products.Count == 0)
                     {
                         MessageBox.Show(
-                            $"Has alcanzado el límite de {100} productos de la prueba gratuita.\n\n" +
+                            $"Has alcanzado el límite de {FreeTierLimits.ProductLimit} productos de la prueba gratuita.\n\n" +
                             $"{importResult.SkippedByLimit} filas del archivo no se importaron.\n\n" +
-                            "La prueba gratis dura 14 días y permite hasta 100 productos. " +
-                            "Para seguir usando Posly sin límite de productos y con respaldo en la nube, activa una licencia mensual, anual o vitalicia.",
+                            FreeTierLimits.PremiumUpsell,
                             "Límite de la prueba gratuita",
                             MessageBoxButtons.OK,
                             MessageBoxIcon.Warning);
@@ -2467,9 +2468,8 @@ namespace JalnoBex.Infrastructure.UI
                     {
                         MessageBox.Show(
                             $"Se han registrado {importResult.Products.Count} productos.\n\n" +
-                            $"{importResult.SkippedByLimit} filas no se importaron porque superan el límite de {100} de la prueba gratuita.\n\n" +
-                            "La prueba gratis dura 14 días y permite hasta 100 productos. " +
-                            "Para seguir usando Posly sin límite de productos y con respaldo en la nube, activa una licencia mensual, anual o vitalicia.",
+                            $"{importResult.SkippedByLimit} filas no se importaron porque superan el límite de {FreeTierLimits.ProductLimit} de la prueba gratuita.\n\n" +
+                            FreeTierLimits.PremiumUpsell,
                             "Importador de Inventario",
                             MessageBoxButtons.OK,
                             MessageBoxIcon.Warning);
