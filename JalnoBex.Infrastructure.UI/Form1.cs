@@ -47,7 +47,7 @@ namespace JalnoBex.Infrastructure.UI
         private ToolStripButton btnCashMovements;
         private ToolStripButton btnKardex;
         private ToolStripButton btnInventory;
-        private ToolStripButton btnImportExcel;
+        private ToolStripButton btnImportCsv;
         private ToolStripButton btnHideInventory;
         private ToolStripButton btnBusiness;
         private ToolStripButton btnPeripherals;
@@ -210,8 +210,8 @@ namespace JalnoBex.Infrastructure.UI
             _backupTimer.Tick += (_, _) => RunScheduledBackup();
             _printSaleTicketUseCase = new PrintSaleTicketUseCase();
 
-            var infoVersion = typeof(Program).Assembly.GetName().Version;
-            var versionLabel = infoVersion == null ? "" : " v" + infoVersion.ToString(3);
+            var version = typeof(Program).Assembly.GetName().Version;
+            var versionLabel = version == null ? "" : " v" + version.ToString(3);
             Text = "Posly - Punto de Venta" + versionLabel;
             StartPosition = FormStartPosition.CenterScreen;
             // A borderless, maximised window covers the screen. The Escape key in Form1_KeyDown
@@ -306,7 +306,7 @@ namespace JalnoBex.Infrastructure.UI
             mnuCashX = new ToolStripMenuItem("Corte &X (estado de caja)...", null, (_, _) => OpenCashClose(CashCutMode.X));
             mnuCashZ = new ToolStripMenuItem("Corte &Z (cierre)...", null, (_, _) => OpenCashClose(CashCutMode.Z));
             mnuCashMovements = new ToolStripMenuItem("&Movimientos de caja...", null, (_, _) => OpenCashMovements());
-            mnuImport = new ToolStripMenuItem("&Importar productos (CSV)...", null, BtnImportExcel_Click);
+            mnuImport = new ToolStripMenuItem("&Importar productos (CSV)...", null, BtnImportCsv_Click);
             mnuBusiness = new ToolStripMenuItem("&Datos del negocio...", null, (_, _) => OpenBusinessProfile());
             mnuPeripherals = new ToolStripMenuItem("&Periféricos e impresión...", null, (_, _) => OpenPeripherals());
             mnuUsers = new ToolStripMenuItem("&Usuarios...", null, (_, _) => OpenUsers());
@@ -389,8 +389,8 @@ namespace JalnoBex.Infrastructure.UI
             btnInventory = CreateToolItem("Inventario", UiIcons.Kardex());
             btnInventory.Click += (_, _) => OpenInventory();
 
-            btnImportExcel = CreateToolItem("Importar CSV", UiIcons.Import());
-            btnImportExcel.Click += BtnImportExcel_Click;
+            btnImportCsv = CreateToolItem("Importar CSV", UiIcons.Import());
+            btnImportCsv.Click += BtnImportCsv_Click;
 
             btnOpenAddProduct = CreateToolItem("Registrar", UiIcons.AddProduct());
             btnOpenAddProduct.Click += BtnOpenAddProduct_Click;
@@ -466,7 +466,7 @@ namespace JalnoBex.Infrastructure.UI
                 btnCashMovements,
                 btnKardex,
                 btnInventory,
-                btnImportExcel,
+                btnImportCsv,
                 btnOpenAddProduct,
                 btnHideInventory,
                 btnBusiness,
@@ -1090,7 +1090,7 @@ namespace JalnoBex.Infrastructure.UI
                 PromptOpeningCashIfNeeded();
             _backupTimer.Start();
             RunScheduledBackup();
-            _cloudBackup.TryUploadPendingAsync(System.Threading.CancellationToken.None);
+            _cloudBackup.TryUploadPendingAsync(CancellationToken.None);
             _ = TryRenewLicenseAsync();
         }
 
@@ -1173,8 +1173,7 @@ namespace JalnoBex.Infrastructure.UI
                 return;
             }
 
-            bool loadCatalog = ResolveSeedChoice();
-            if (loadCatalog)
+            if (ResolveSeedChoice())
             {
                 int seeded = HardwareSeedCatalog.ApplyIfEmpty(_productRepository);
                 SetStatus($"Catálogo inicial cargado: {seeded} productos");
@@ -1319,7 +1318,7 @@ namespace JalnoBex.Infrastructure.UI
             mnuCashMovements.Visible = cash;
             btnCashMovements.Visible = cash;
             mnuImport.Visible = importCat;
-            btnImportExcel.Visible = importCat;
+            btnImportCsv.Visible = importCat;
             mnuBusiness.Visible = businessCfg;
             btnBusiness.Visible = businessCfg;
             mnuPeripherals.Visible = businessCfg;
@@ -1642,10 +1641,10 @@ namespace JalnoBex.Infrastructure.UI
         /// </summary>
         private static void ApplyCartLinePricing(DataGridViewRow row, Product product, decimal qty)
         {
-            decimal lineUnit = product.ResolveUnitPrice(qty, DateOnly.FromDateTime(DateTime.Now));
-            row.Cells["Price"].Value = lineUnit;
+            decimal unitPrice = product.ResolveUnitPrice(qty, DateOnly.FromDateTime(DateTime.Now));
+            row.Cells["Price"].Value = unitPrice;
             row.Cells["Qty"].Value = FormatCartQty(qty, product.Unit);
-            row.Cells["Subtotal"].Value = decimal.Round(qty * lineUnit, 2, MidpointRounding.AwayFromZero);
+            row.Cells["Subtotal"].Value = decimal.Round(qty * unitPrice, 2, MidpointRounding.AwayFromZero);
         }
 
         /// <summary>
@@ -1930,17 +1929,17 @@ namespace JalnoBex.Infrastructure.UI
         private void CalculateTotal()
         {
             _saleTotal = 0;
-            decimal lineCount = 0;
+            decimal totalQuantity = 0;
 
             foreach (DataGridViewRow row in dgvCart.Rows)
             {
                 _saleTotal += Convert.ToDecimal(row.Cells["Subtotal"].Value);
-                lineCount += Convert.ToDecimal(row.Cells["Qty"].Value);
+                totalQuantity += Convert.ToDecimal(row.Cells["Qty"].Value);
             }
 
             lblTotal.Text = $"TOTAL\n${_saleTotal:N2}";
             string cartLabel = _cartSessions.Count > 0 ? ActiveSession.Label : "Venta";
-            lblCartSummary.Text = $"{cartLabel}\nCantidad: {lineCount:0.###}\nLíneas: {dgvCart.Rows.Count}";
+            lblCartSummary.Text = $"{cartLabel}\nCantidad: {totalQuantity:0.###}\nLíneas: {dgvCart.Rows.Count}";
         }
 
         /// <summary>
@@ -2421,19 +2420,19 @@ namespace JalnoBex.Infrastructure.UI
         /// products are saved together with one entry movement each, running from zero to the
         /// imported stock and labelled as a CSV import.
         /// </summary>
-        private void BtnImportExcel_Click(object? sender, EventArgs e)
+        private void BtnImportCsv_Click(object? sender, EventArgs e)
         {
             if (!Allow(UserPermission.ImportProducts))
                 return;
-            using OpenFileDialog ofd = new OpenFileDialog();
-            ofd.Filter = "Archivos CSV (*.csv)|*.csv";
-            ofd.Title = "Seleccionar inventario en formato CSV";
+            using var dialog = new OpenFileDialog();
+            dialog.Filter = "Archivos CSV (*.csv)|*.csv";
+            dialog.Title = "Seleccionar inventario en formato CSV";
 
-            if (ofd.ShowDialog() == DialogResult.OK)
+            if (dialog.ShowDialog() == DialogResult.OK)
             {
                 try
                 {
-                    var importResult = _importProductsUseCase.Execute(ofd.FileName);
+                    var importResult = _importProductsUseCase.Execute(dialog.FileName);
                     if (importResult.Products.Count > 0)
                     {
                         var entryMovements = importResult.Products
