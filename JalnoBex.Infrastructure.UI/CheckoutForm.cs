@@ -159,10 +159,10 @@ public class CheckoutForm : Form
     /// </summary>
     private GroupBox CreateTotalSection(decimal totalAmount)
     {
-        var g = UiHelp.CreateGroupBox(
+        var group = UiHelp.CreateGroupBox(
             "Total a cobrar",
             "Total a cobrar de la venta actual.\n\nSi hay descuento de ticket, este monto ya es el neto.\nNo incluye movimientos de caja ajenos a la venta.");
-        var t = new TableLayoutPanel
+        var layout = new TableLayoutPanel
         {
             Dock = DockStyle.Fill,
             ColumnCount = 1,
@@ -170,8 +170,8 @@ public class CheckoutForm : Form
             Padding = new Padding(8, 2, 8, 2),
             BackColor = UiTheme.PanelBg
         };
-        t.RowStyles.Add(new RowStyle(SizeType.Absolute, 18));
-        t.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
+        layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 18));
+        layout.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
 
         var lblTag = new Label
         {
@@ -194,10 +194,10 @@ public class CheckoutForm : Form
             AutoEllipsis = false,
             Margin = new Padding(0)
         };
-        t.Controls.Add(lblTag, 0, 0);
-        t.Controls.Add(lblPayable, 0, 1);
-        g.Controls.Add(t);
-        return g;
+        layout.Controls.Add(lblTag, 0, 0);
+        layout.Controls.Add(lblPayable, 0, 1);
+        group.Controls.Add(layout);
+        return group;
     }
 
     /// <summary>
@@ -206,13 +206,13 @@ public class CheckoutForm : Form
     /// </summary>
     private GroupBox CreateDiscountSection()
     {
-        var g = UiHelp.CreateGroupBox(
+        var group = UiHelp.CreateGroupBox(
             "Descuento del ticket",
             "Descuento sobre el total del ticket, aparte del descuento de cada producto.\n\n" +
             "• Porcentaje: baja el subtotal ese tanto por ciento.\n" +
             "• Monto fijo: resta esa cantidad al subtotal.\n" +
             "• El total a cobrar no puede quedar en cero.");
-        var t = new TableLayoutPanel
+        var layout = new TableLayoutPanel
         {
             Dock = DockStyle.Fill,
             ColumnCount = 2,
@@ -220,8 +220,8 @@ public class CheckoutForm : Form
             Padding = new Padding(8, 6, 8, 4),
             BackColor = UiTheme.PanelBg
         };
-        t.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 55));
-        t.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 45));
+        layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 55));
+        layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 45));
 
         cboTicketDiscount = new ComboBox
         {
@@ -262,14 +262,14 @@ public class CheckoutForm : Form
             ForeColor = UiTheme.Text
         };
 
-        t.Controls.Add(cboTicketDiscount, 0, 0);
-        t.Controls.Add(numTicketDiscount, 1, 0);
-        t.Controls.Add(lblSubtotal, 0, 1);
-        t.SetColumnSpan(lblSubtotal, 2);
-        t.Controls.Add(lblTicketDiscount, 0, 2);
-        t.SetColumnSpan(lblTicketDiscount, 2);
-        g.Controls.Add(t);
-        return g;
+        layout.Controls.Add(cboTicketDiscount, 0, 0);
+        layout.Controls.Add(numTicketDiscount, 1, 0);
+        layout.Controls.Add(lblSubtotal, 0, 1);
+        layout.SetColumnSpan(lblSubtotal, 2);
+        layout.Controls.Add(lblTicketDiscount, 0, 2);
+        layout.SetColumnSpan(lblTicketDiscount, 2);
+        group.Controls.Add(layout);
+        return group;
     }
 
     /// <summary>
@@ -403,13 +403,13 @@ public class CheckoutForm : Form
     /// </summary>
     private GroupBox CreatePaymentSection()
     {
-        var g = UiHelp.CreateGroupBox(
+        var group = UiHelp.CreateGroupBox(
             "Método de pago",
             "Elige cómo paga el cliente.\n\n" +
             "• Efectivo: se calcula cambio si recibe de más.\n" +
             "• Tarjeta: puedes capturar referencia opcional.\n" +
             "• Mixto: parte efectivo + parte tarjeta.");
-        var t = new TableLayoutPanel
+        var layout = new TableLayoutPanel
         {
             Dock = DockStyle.Fill,
             ColumnCount = 1,
@@ -417,10 +417,10 @@ public class CheckoutForm : Form
             Padding = new Padding(8, 14, 8, 6),
             BackColor = UiTheme.PanelBg
         };
-        t.RowStyles.Add(new RowStyle(SizeType.Absolute, 30));
-        t.RowStyles.Add(new RowStyle(SizeType.Absolute, 28));
-        t.RowStyles.Add(new RowStyle(SizeType.Absolute, 18));
-        t.RowStyles.Add(new RowStyle(SizeType.Absolute, 28));
+        layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 30));
+        layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 28));
+        layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 18));
+        layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 28));
 
         var modes = new TableLayoutPanel
         {
@@ -527,22 +527,22 @@ public class CheckoutForm : Form
             PlaceholderText = "Ej. 1234 o folio de terminal"
         };
 
-        t.Controls.Add(modes, 0, 0);
-        t.Controls.Add(cardRow, 0, 1);
-        t.Controls.Add(lblRef, 0, 2);
-        t.Controls.Add(txtCardRef, 0, 3);
-        g.Controls.Add(t);
-        return g;
+        layout.Controls.Add(modes, 0, 0);
+        layout.Controls.Add(cardRow, 0, 1);
+        layout.Controls.Add(lblRef, 0, 2);
+        layout.Controls.Add(txtCardRef, 0, 3);
+        group.Controls.Add(layout);
+        return group;
     }
 
     private GroupBox CreateCashSection()
     {
-        var g = UiHelp.CreateGroupBox(
+        var group = UiHelp.CreateGroupBox(
             "Cobro con cambio",
             "Monto recibido en efectivo y cambio a devolver.\n\n" +
             "• En mixto, el efectivo recibido debe cubrir al menos la parte en efectivo.\n" +
             "• El cambio no se registra como 'salida' de caja; es parte del ticket.");
-        var t = new TableLayoutPanel
+        var layout = new TableLayoutPanel
         {
             Dock = DockStyle.Fill,
             ColumnCount = 1,
@@ -550,11 +550,11 @@ public class CheckoutForm : Form
             Padding = new Padding(8, 14, 8, 6),
             BackColor = UiTheme.PanelBg
         };
-        t.RowStyles.Add(new RowStyle(SizeType.Absolute, 18));
-        t.RowStyles.Add(new RowStyle(SizeType.Absolute, 18));
-        t.RowStyles.Add(new RowStyle(SizeType.Absolute, 30));
-        t.RowStyles.Add(new RowStyle(SizeType.Absolute, 34));
-        t.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
+        layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 18));
+        layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 18));
+        layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 30));
+        layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 34));
+        layout.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
 
         lblCashNeeded = new Label
         {
@@ -654,13 +654,13 @@ public class CheckoutForm : Form
         changeStrip.Controls.Add(lblChange, 0, 1);
         changeStrip.Controls.Add(lblChangeBreakdown, 0, 2);
 
-        t.Controls.Add(lblCashNeeded, 0, 0);
-        t.Controls.Add(lblReceivedCaption, 0, 1);
-        t.Controls.Add(txtReceived, 0, 2);
-        t.Controls.Add(bills, 0, 3);
-        t.Controls.Add(changeStrip, 0, 4);
-        g.Controls.Add(t);
-        return g;
+        layout.Controls.Add(lblCashNeeded, 0, 0);
+        layout.Controls.Add(lblReceivedCaption, 0, 1);
+        layout.Controls.Add(txtReceived, 0, 2);
+        layout.Controls.Add(bills, 0, 3);
+        layout.Controls.Add(changeStrip, 0, 4);
+        group.Controls.Add(layout);
+        return group;
     }
 
     /// <summary>
@@ -964,15 +964,15 @@ public class CheckoutForm : Form
         {
             // Mixed checks run in order: a readable card part, a card part strictly between 0 and
             // the total, a reference, readable cash, and enough cash for the remainder.
-            if (!TryParseMoney(txtCardAmount.Text, out var inputCard))
+            if (!TryParseMoney(txtCardAmount.Text, out var cardPart))
             {
                 MessageBox.Show("Escribe el monto que se cobra con tarjeta.", "Cobro mixto", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 txtCardAmount.Focus();
                 return;
             }
 
-            inputCard = decimal.Round(inputCard, 2, MidpointRounding.AwayFromZero);
-            if (inputCard <= 0m || inputCard >= _totalAmount)
+            cardPart = decimal.Round(cardPart, 2, MidpointRounding.AwayFromZero);
+            if (cardPart <= 0m || cardPart >= _totalAmount)
             {
                 MessageBox.Show("En cobro mixto, el monto de tarjeta debe ser mayor a $0 y menor al total.", "Cobro mixto", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 txtCardAmount.Focus();
@@ -997,20 +997,20 @@ public class CheckoutForm : Form
             }
 
             received = decimal.Round(received, 2, MidpointRounding.AwayFromZero);
-            var cashNeeded = decimal.Round(_totalAmount - inputCard, 2, MidpointRounding.AwayFromZero);
+            var cashNeeded = decimal.Round(_totalAmount - cardPart, 2, MidpointRounding.AwayFromZero);
             // Example: total 350, card 100 and 200 received leaves 250 due, so the message reports
             // $50.00 missing.
             if (received < cashNeeded)
             {
-                var shortChange = cashNeeded - received;
-                MessageBox.Show($"El efectivo no alcanza. Faltan ${shortChange:N2}.", "Cobro con cambio", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                var shortfall = cashNeeded - received;
+                MessageBox.Show($"El efectivo no alcanza. Faltan ${shortfall:N2}.", "Cobro con cambio", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 txtReceived.Focus();
                 txtReceived.SelectAll();
                 return;
             }
 
             SelectedPaymentMethod = "MIXTO";
-            CardAmount = inputCard;
+            CardAmount = cardPart;
             // AmountReceived keeps the cash actually handed over, so the change is AmountReceived
             // minus (total − CardAmount).
             AmountReceived = received;
@@ -1030,8 +1030,8 @@ public class CheckoutForm : Form
             received = decimal.Round(received, 2, MidpointRounding.AwayFromZero);
             if (received < _totalAmount)
             {
-                var shortChange = _totalAmount - received;
-                MessageBox.Show($"El efectivo no alcanza. Faltan ${shortChange:N2}.", "Cobro con cambio", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                var shortfall = _totalAmount - received;
+                MessageBox.Show($"El efectivo no alcanza. Faltan ${shortfall:N2}.", "Cobro con cambio", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 txtReceived.Focus();
                 txtReceived.SelectAll();
                 return;
