@@ -736,8 +736,7 @@ public class CashCloseForm : Form
         BindLiveBreakdown(_summary);
 
         // In X mode the expected figure is the summary's ExpectedCash, not recomputed here.
-        var expected = _summary.ExpectedCash;
-        lblExpected.Text = expected.ToString("C2");
+        lblExpected.Text = _summary.ExpectedCash.ToString("C2");
 
         if (_summary.HasLastCloseReport)
         {
@@ -1018,13 +1017,13 @@ public class CashCloseForm : Form
             return "Corte X (consulta). Esperado = fondo + ventas en efectivo + entradas − salidas.";
         }
 
-        var base_ = $"Último Corte Z: {closedAt:dd/MM/yyyy HH:mm}. Puedes seguir cobrando.";
+        var lastCloseNote = $"Último Corte Z: {closedAt:dd/MM/yyyy HH:mm}. Puedes seguir cobrando.";
         if (!summary.IsStale)
         {
-            return base_;
+            return lastCloseNote;
         }
 
-        return $"Hay ventas posteriores al Corte Z de las {closedAt:HH:mm}. Los totales arriba son en vivo. {base_}";
+        return $"Hay ventas posteriores al Corte Z de las {closedAt:HH:mm}. Los totales arriba son en vivo. {lastCloseNote}";
     }
 
     /// <summary>
