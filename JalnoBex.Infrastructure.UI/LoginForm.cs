@@ -50,7 +50,7 @@ internal sealed class LoginForm : Form {
 		Font = UiTheme.Ui;
 		Icon = Branding.AppIcon;
 
-		var detail = new Label {
+		var header = new Label {
 			Text = "Inicia sesión para usar el punto de venta",
 			Font = UiTheme.UiBold,
 			AutoSize = false,
@@ -108,11 +108,11 @@ internal sealed class LoginForm : Form {
 
 		var host = new Panel { Dock = DockStyle.Fill, Padding = new Padding(12, 4, 12, 0) };
 		host.Controls.Add(_tabs);
-		host.Controls.Add(detail);
+		host.Controls.Add(header);
 
 		// WinForms docks the last-added control first, so the status label takes the very bottom,
-		// the buttons sit above it, and host fills the rest. For the same reason, host adds detail
-		// after _tabs so that the header claims the top.
+		// the buttons sit above it, and host fills the rest. For the same reason, host adds header
+		// after _tabs so that it claims the top.
 		Controls.Add(host);
 		Controls.Add(buttons);
 		Controls.Add(_status);

@@ -135,7 +135,7 @@ internal sealed class StartupForm : Form
         // the loop returns to login; otherwise the whole app closes.
         while (!IsDisposed)
         {
-            User admin;
+            User user;
             using (var loginForm = new LoginForm())
             {
                 if (loginForm.ShowDialog(this) != DialogResult.OK || loginForm.User is null)
@@ -143,12 +143,12 @@ internal sealed class StartupForm : Form
                     Close();
                     break;
                 }
-                admin = loginForm.User;
+                user = loginForm.User;
             }
 
             if (IsDisposed)
                 return;
-            using var mainForm = new Form1(_args, subscriptionService, admin);
+            using var mainForm = new Form1(_args, subscriptionService, user);
             mainForm.ShowDialog(this);
             if (!mainForm.SessionEnded)
             {
