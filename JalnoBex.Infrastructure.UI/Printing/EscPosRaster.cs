@@ -21,8 +21,8 @@ internal static class EscPosRaster
     {
         // Maximum printable width in dots: 576 for 80 mm paper, 384 otherwise.
         var maxDots = paper == TicketPaperWidth.Mm80 ? 576 : 384;
-        using var bytes = new MemoryStream(File.ReadAllBytes(path));
-        using var source = Image.FromStream(bytes);
+        using var stream = new MemoryStream(File.ReadAllBytes(path));
+        using var source = Image.FromStream(stream);
         // Worked example for 80 mm paper with a 1000×500 source: the width is capped at 576,
         // giving a height of 288. That exceeds 240, so the height becomes 240 and the width
         // 1000·240/500 = 480.

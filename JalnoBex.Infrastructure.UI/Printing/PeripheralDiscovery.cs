@@ -227,7 +227,7 @@ internal static partial class PeripheralDiscovery
             }
         }
 
-        var results = new List<(string, string)>();
+        var results = new List<(string Port, string Device)>();
         // The second pass keeps only COM-port devices whose instance id carries an address that is
         // also held by a present Bluetooth device. A port whose paired device is off is therefore
         // never listed.
@@ -250,7 +250,7 @@ internal static partial class PeripheralDiscovery
             var com = match.Groups[1].Value.ToUpperInvariant();
             // If several port devices report the same COM name, only the first one is kept,
             // together with its model.
-            if (!results.Any(item => string.Equals(item.Item1, com, StringComparison.OrdinalIgnoreCase)))
+            if (!results.Any(item => string.Equals(item.Port, com, StringComparison.OrdinalIgnoreCase)))
             {
                 results.Add((com, model));
             }

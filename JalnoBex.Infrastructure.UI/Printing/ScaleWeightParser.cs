@@ -52,7 +52,7 @@ public static class ScaleWeightParser
             SkipSpaces(text, ref i);
 
             bool hasUnit = false;
-            bool forcedGrams = false;
+            bool inGrams = false;
 
             if (StartsWithTokenAt(text, i, "kg"))
             {
@@ -63,13 +63,13 @@ public static class ScaleWeightParser
             {
                 // Gramos: se pasa a kilogramos.
                 hasUnit = true;
-                forcedGrams = true;
+                inGrams = true;
                 i += 1;
             }
 
             // "250 g" gives 0.25, and "1 250 g" gives 1 then 0.25. Because the unit-tagged 0.25 is
             // the last value, it is returned.
-            var kilos = forcedGrams ? value / 1000m : value;
+            var kilos = inGrams ? value / 1000m : value;
             last = kilos;
             if (hasUnit)
             {
