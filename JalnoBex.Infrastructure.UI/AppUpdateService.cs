@@ -4,7 +4,7 @@
  * starting up or that the app is restarting.
  */
 using Velopack;
-using Velopack.Locators;
+using Velopack.Exceptions;
 using Velopack.Sources;
 
 namespace JalnoBex.Infrastructure.UI;
@@ -36,10 +36,9 @@ internal static class AppUpdateService
             manager.ApplyUpdatesAndRestart(update);
             return StartupUpdateResult.Restarting;
         }
-        catch (Exception ex) when (ex.GetType().Name == "NotInstalledException")
+        catch (NotInstalledException)
         {
-            // An exception whose type is named NotInstalledException, matched by name only, ends
-            // the check silently.
+            // A copy that Velopack did not install ends the check silently.
             return StartupUpdateResult.Continue;
         }
         catch (Exception ex)
