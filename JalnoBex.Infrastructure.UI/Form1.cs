@@ -115,7 +115,7 @@ namespace JalnoBex.Infrastructure.UI
         /// Makes the first-show work in Form1_Shown run only once, even if the Shown event fires
         /// again.
         /// </summary>
-        private bool _openingCashPromptShown;
+        private bool _firstShowDone;
 
         private readonly SqliteDbContext _dbContext;
         private readonly SqliteProductRepository _productRepository;
@@ -1082,8 +1082,8 @@ namespace JalnoBex.Infrastructure.UI
         /// </summary>
         private void Form1_Shown(object? sender, EventArgs e)
         {
-            if (_openingCashPromptShown) return;
-            _openingCashPromptShown = true;
+            if (_firstShowDone) return;
+            _firstShowDone = true;
             if (_currentUser.Has(UserPermission.Products))
                 OfferSeedCatalogIfNeeded();
             if (_currentUser.Has(UserPermission.Sell) || _currentUser.Has(UserPermission.Cash))
