@@ -7,6 +7,7 @@
  */
 using System.Drawing;
 using System.Text.Json;
+using JalnoBex.Application;
 using JalnoBex.Domain;
 using JalnoBex.Licensing;
 
@@ -280,7 +281,7 @@ internal static class LicensePresentation {
 		}
 		var trial = subscription.ReadTrial();
 		if (trial.IsActive && trial.ExpiresAt.HasValue) {
-			return $"Hasta {100} productos.\n" +
+			return $"Hasta {FreeTierLimits.ProductLimit} productos.\n" +
 				$"Vence: {trial.ExpiresAt.Value.ToLocalTime():dd/MM/yyyy}";
 		}
 		if (!string.IsNullOrWhiteSpace(trial.Error)) {
