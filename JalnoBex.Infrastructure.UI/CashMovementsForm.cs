@@ -125,13 +125,13 @@ internal sealed class CashMovementsForm : Form
             + "• Salida: efectivo que se retira (p. ej. pago a proveedor).\n"
             + "• No se puede registrar en un día con Corte Z.");
         // Inner controls take the plain font and colour, not the group title's.
-        var grid = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 4, RowCount = 2, Padding = new Padding(8, 16, 8, 4), BackColor = UiTheme.PanelBg, Font = UiTheme.Ui, ForeColor = UiTheme.Text };
-        grid.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 90));
-        grid.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 120));
-        grid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
-        grid.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 110));
-        grid.RowStyles.Add(new RowStyle(SizeType.Absolute, 22));
-        grid.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
+        var layout = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 4, RowCount = 2, Padding = new Padding(8, 16, 8, 4), BackColor = UiTheme.PanelBg, Font = UiTheme.Ui, ForeColor = UiTheme.Text };
+        layout.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 90));
+        layout.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 120));
+        layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+        layout.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 110));
+        layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 22));
+        layout.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
         rbEntry = new RadioButton { Text = "Entrada", Checked = true, Dock = DockStyle.Fill };
         rbExit = new RadioButton { Text = "Salida", Dock = DockStyle.Fill };
         numAmount = new NumericUpDown
@@ -146,14 +146,14 @@ internal sealed class CashMovementsForm : Form
         btnRegister = new Button { Text = "Registrar", Dock = DockStyle.Fill, Font = UiTheme.UiBold };
         btnRegister.Click += BtnRegister_Click;
 
-        grid.Controls.Add(rbEntry, 0, 0);
-        grid.Controls.Add(rbExit, 0, 1);
-        grid.Controls.Add(new Label { Text = "Monto", Dock = DockStyle.Fill, TextAlign = ContentAlignment.BottomLeft }, 1, 0);
-        grid.Controls.Add(numAmount, 1, 1);
-        grid.Controls.Add(new Label { Text = "Concepto", Dock = DockStyle.Fill, TextAlign = ContentAlignment.BottomLeft }, 2, 0);
-        grid.Controls.Add(txtConcept, 2, 1);
-        grid.Controls.Add(btnRegister, 3, 1);
-        _registerSection.Controls.Add(grid);
+        layout.Controls.Add(rbEntry, 0, 0);
+        layout.Controls.Add(rbExit, 0, 1);
+        layout.Controls.Add(new Label { Text = "Monto", Dock = DockStyle.Fill, TextAlign = ContentAlignment.BottomLeft }, 1, 0);
+        layout.Controls.Add(numAmount, 1, 1);
+        layout.Controls.Add(new Label { Text = "Concepto", Dock = DockStyle.Fill, TextAlign = ContentAlignment.BottomLeft }, 2, 0);
+        layout.Controls.Add(txtConcept, 2, 1);
+        layout.Controls.Add(btnRegister, 3, 1);
+        _registerSection.Controls.Add(layout);
         AcceptButton = btnRegister;
         return _registerSection;
     }
